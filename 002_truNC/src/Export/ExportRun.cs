@@ -56,10 +56,10 @@ public sealed class ExportRun
         _folders = folders;
         // Each plan sees only rows that are ticked and set to that format. BTL is planned without
         // a folder; its single file name is worked out on the next line.
-        Dxf = DxfExporter.Plan(Parts(ExportFormat.Dxf), Forced(ExportFormat.Dxf), folders.Dxf);
-        Nc1 = Nc1Exporter.Plan(Parts(ExportFormat.Nc1), Forced(ExportFormat.Nc1), folders.Nc1);
-        Btl = BtlExporter.Plan(Parts(ExportFormat.Btl), Forced(ExportFormat.Btl));
-        BtlFileName = BtlExporter.File(folders.Btl, _model.BtlFileName);
+        Dxf = DxfExporter.Plan(Parts(ExportFormat.Dxf), cadModel, options, Forced(ExportFormat.Dxf));
+        Nc1 = Nc1Exporter.Plan(Parts(ExportFormat.Nc1), options, cadModel, Forced(ExportFormat.Nc1));
+        Btl = BtlExporter.Plan(Parts(ExportFormat.Btl), options, Forced(ExportFormat.Btl));
+        BtlFileName = BtlExporter.FileName(cadModel, options);
         // A row is listed if it could export normally or is ticked, and it is either unticked or
         // set to Skip. For example, an unticked row that can export normally is listed, and so is
         // a ticked row set to Skip. A ticked row set to DXF is not listed, and neither is an

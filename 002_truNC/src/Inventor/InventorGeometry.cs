@@ -156,7 +156,7 @@ internal static class InventorGeometry
         // The cast lets foreach enumerate the iterator, which comes back typed as dynamic.
         foreach (var face in (System.Collections.IEnumerable)Items(body.Faces)) faces.Add(FaceOf(face));
         var vertices = new List<Vec3>();
-        foreach (var vertex in (System.Collections.IEnumerable)Items(body.Vertices)) vertices.Add(P(vertex.Point));
+        foreach (dynamic vertex in (System.Collections.IEnumerable)Items(body.Vertices)) vertices.Add(P(vertex.Point));
         return new(faces, vertices);
     }
 
@@ -172,7 +172,7 @@ internal static class InventorGeometry
             : new BrepOtherSurface(OtherSurfaceKinds.TryGetValue(kind, out string? name) ? name : "unknown");
         IReadOnlyList<BrepCurve> outline = Array.Empty<BrepCurve>();
         var holes = new List<IReadOnlyList<BrepCurve>>();
-        foreach (var loop in (System.Collections.IEnumerable)Items(f.EdgeLoops))
+        foreach (dynamic loop in (System.Collections.IEnumerable)Items(f.EdgeLoops))
         {
             var edges = new List<BrepCurve>();
             foreach (var edge in (System.Collections.IEnumerable)Items(loop.Edges)) edges.Add(CurveOf(edge));
@@ -182,7 +182,7 @@ internal static class InventorGeometry
             if ((bool)loop.IsOuterEdgeLoop) outline = edges; else holes.Add(edges);
         }
         var vertices = new List<Vec3>();
-        foreach (var vertex in (System.Collections.IEnumerable)Items(f.Vertices)) vertices.Add(P(vertex.Point));
+        foreach (dynamic vertex in (System.Collections.IEnumerable)Items(f.Vertices)) vertices.Add(P(vertex.Point));
         // Area is scaled by 10² and captured once, so the accessor never calls the host again.
         double area = (double)f.Evaluator.Area * MmPerCm * MmPerCm;
         return new(surface, outline, holes, vertices, () => area);
@@ -283,7 +283,7 @@ internal static class InventorGeometry
     private static DisplayMesh MeshOf(dynamic body)
     {
         var points = new List<Vec3>();
-        foreach (var facet in (System.Collections.IEnumerable)Items(body.Vertices))
+        foreach (dynamic facet in (System.Collections.IEnumerable)Items(body.Vertices))
             points.Add(P(facet.Point));
         double size = points.Count == 0 ? 0
             : new Vec3(points.Max(p => p.X) - points.Min(p => p.X), points.Max(p => p.Y) - points.Min(p => p.Y),

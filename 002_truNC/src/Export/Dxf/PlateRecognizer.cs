@@ -278,7 +278,7 @@ public static class PlateRecognizer
         ProfileLine l => new ProfileLine(l.X1 + dx, l.Y1 + dy, l.X2 + dx, l.Y2 + dy),
         ProfileCircle c => new ProfileCircle(c.CX + dx, c.CY + dy, c.R),
         ProfileArc a => a with { CX = a.CX + dx, CY = a.CY + dy },
-        ProfilePolyline p => new ProfilePolyline(p.Points.Select(q => (q.x + dx, q.y + dy)).ToList()),
+        ProfilePolyline p => new ProfilePolyline(p.Points.Select(q => (q.X + dx, q.Y + dy)).ToList()),
         _ => e,
     };
 

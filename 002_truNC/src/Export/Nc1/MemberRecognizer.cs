@@ -201,7 +201,7 @@ public static class MemberRecognizer
         }
         // One fixed order, whatever order the faces came in.
         holes = holes.OrderBy(h => h.Face).ThenBy(h => h.X).ThenBy(h => h.Y).ToList();
-        return new MemberResult(new IMember(length, section.Value.Height, section.Value.Width, section.Value.FlangeThickness, section.Value.WebThickness, section.Value.Radius, outlineLength, holes));
+        return new MemberResult(new IMember(length, section.Value.Height, section.Value.Width, section.Value.FlangeThickness, section.Value.WebThickness, section.Value.Radius, outlineLength, holes), null);
     }
 
     /// <summary>An exportable I-section: its sizes, and whether its flanges run along e1.</summary>

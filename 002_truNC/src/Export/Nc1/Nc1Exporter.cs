@@ -29,7 +29,7 @@ public sealed record Nc1PlanItem(
 
 /// <summary>What <see cref="Nc1Exporter.Write"/> produced — mirror of <see cref="DxfExportReport"/>.</summary>
 public sealed record Nc1ExportReport(
-	IReadOnlyList<(string Path, ExportPart Part)> Written,
+	IReadOnlyList<(string File, ExportPart Part)> Written,
 	IReadOnlyList<(ExportPart Part, string Reason)> Skipped);
 
 /// <summary>
