@@ -342,7 +342,7 @@ public partial class MainWindow : Window
             var topmost = HiddenInFile.Topmost(model);
             if (topmost.Count > 0)
             {
-                var ask = new HiddenPartsDialog(Path.GetFileName(path), topmost.Select(m => m.label).ToList())
+                var ask = new HiddenPartsDialog(Path.GetFileName(path), topmost.Select(m => m.Path).ToList())
                 {
                     Owner = this,
                 };
@@ -1546,7 +1546,7 @@ public partial class MainWindow : Window
         }
         // Kept only after OK; Cancel returned above without touching them.
         tab.ExportFolders = dialog.Model.Folders; // the folders are kept for this file
-        var run = new ExportRun(dialog.Model, model, options);
+        var run = new ExportRun(dialog.Model, dialog.Model.Folders, model, options);
         // Every ticked row may have had no format chosen.
         if (!run.HasWork)
         {
@@ -1637,10 +1637,10 @@ public partial class MainWindow : Window
         // "1 DXF file" for one, "3 DXF files" for three, followed by each file name with its
         // quantity.
         var message = $"{report.Written.Count} DXF file{(report.Written.Count == 1 ? "" : "s")} written to {folder}:\n"
-                      + string.Join("\n", report.Written.Select(w => $"  {Path.GetFileName(w.file)}   (quantity {w.part.Quantity}{NumberText(w.file)})"));
+                      + string.Join("\n", report.Written.Select(w => $"  {Path.GetFileName(w.File)}   (quantity {w.Part.Quantity}{NumberText(w.File)})"));
         if (report.Skipped.Count > 0)
         {
-            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.part.Name + ": " + s.reason));
+            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.Part.Name + ": " + s.Reason));
         }
         message += "\n\nCheck every DXF in your CAM software or with your fabricator before any cut.";
         MessageBox.Show(this, message, "truNC - Export .DXF", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1716,7 +1716,7 @@ public partial class MainWindow : Window
         if (report.Skipped.Count > 0 || left.Count > 0)
         {
             // Parts the plan skipped and parts left out for another format are listed together.
-            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.part.Name + ": " + s.reason).Concat(left.Select(l => "  " + l)));
+            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.Part.Name + ": " + s.Reason).Concat(left.Select(l => "  " + l)));
         }
         message += "\n\nCheck every BTL in a BTL reader / with your fabricator before any cut.";
         MessageBox.Show(this, message, "truNC - Export .BTL", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1781,10 +1781,10 @@ public partial class MainWindow : Window
         }
         // "1 .nc1 file" for one and the plural otherwise, then each file with its quantity.
         var message = $"{report.Written.Count} .nc1 file{(report.Written.Count == 1 ? "" : "s")} written to {folder}:\n"
-                      + string.Join("\n", report.Written.Select(w => $"  {Path.GetFileName(w.file)}   (quantity {w.part.Quantity})"));
+                      + string.Join("\n", report.Written.Select(w => $"  {Path.GetFileName(w.File)}   (quantity {w.Part.Quantity})"));
         if (report.Skipped.Count > 0)
         {
-            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.part.Name + ": " + s.reason));
+            message += "\n\nSkipped:\n" + string.Join("\n", report.Skipped.Select(s => "  " + s.Part.Name + ": " + s.Reason));
         }
         // The weight note depends on the export options.
         message += "\n\n" + ExportRun.Nc1WeightNote(Options());

@@ -48,7 +48,7 @@ public partial class SettingsWindow : Window
 
         // Must be built before Show, because ShowColour searches this list; _custom already
         // exists, since field initialisers run before the constructor body.
-        _colours = UserSettings.HighlightPresets.Select(p => new ColourChoice(p.Name, p.Hex)).Append(_custom).ToList();
+        _colours = UserSettings.HighlightPresets.Select(p => new ColourChoice(p.Name, p.Colour)).Append(_custom).ToList();
         ColourBox.ItemsSource = _colours;
         // Set before Show so the saved version can be matched at selection; a version not in the
         // list leaves nothing selected, and Edited then falls back to its default.

@@ -84,7 +84,7 @@ public static class ExistingFiles
 	static string? Problem(ExportTarget target, string name, HashSet<string> used)
 	{
 		if (name.Length == 0) return BlankText;
-		if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.Contains('/') || name.Contains('\\')) return BadCharacterText;
+		if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return BadCharacterText;
 		var full = Path.GetFullPath(Path.Combine(target.Folder, name));
 		if (File.Exists(full)) return ExistsText;
 		return used.Contains(full) ? TakenText : null;
