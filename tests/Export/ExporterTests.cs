@@ -86,7 +86,7 @@ public class ExporterTests
 			"  3000.00", "  200.00", "  100.00", "  8.50", "  5.60", "  12.00", "  0.00", "  0.768"], lines[..17]);
 		var holes = lines.SkipWhile(l => l != "BO").Skip(1).TakeWhile(l => l != "EN").ToList();
 		Assert.Equal(["  o  800.00  25.00  14.00  0.00", "  v  500.00  100.00  22.00  0.00"], holes);
-		Assert.StartsWith(Nc1Exporter.SkippedPrefix, Assert.Single(report.Skipped).Reason);
+		Assert.StartsWith(Nc1Exporter.UnsupportedPrefix + ": the cross-section is hollow", Assert.Single(report.Skipped).Reason);
 	}
 
 	[Theory]
