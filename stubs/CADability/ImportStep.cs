@@ -56,6 +56,8 @@ namespace CADability.GeoObject
         private readonly Dictionary<int, List<Solid>> solidsOf = new();     // product definition → its solids, unplaced
         private readonly Dictionary<int, List<int>> representationsOf = new(); // product definition → its shape representations
         private readonly Dictionary<int, List<int>> related = new();        // representation → representations joined to it
+        private readonly ILookup<int?, StepInstance> placementsOf;             // occurrence → its context dependent shape representations
+        private readonly ILookup<int?, StepInstance> occurrencesIn;            // product definition → the occurrences it holds, by id
 
         public StepModel(Dictionary<int, StepInstance> data, Dictionary<int, string> problems)
         {
@@ -70,17 +72,18 @@ namespace CADability.GeoObject
                     Add(related, a.Id, b.Id);
                     Add(related, b.Id, a.Id);
                 }
+            placementsOf = OfType("CONTEXT_DEPENDENT_SHAPE_REPRESENTATION").ToLookup(c => Get(Get(c.Parameters[1])?.Parameters[2])?.Id);
+            occurrencesIn = OfType("NEXT_ASSEMBLY_USAGE_OCCURRENCE").ToLookup(n => (n.Parameters[3] as StepRef?)?.Id);
         }
 
         /// <summary>The top-level objects: one per product definition that no assembly uses.</summary>
         public List<IGeoObject> Objects()
         {
-            var nauos = OfType("NEXT_ASSEMBLY_USAGE_OCCURRENCE").ToList();
-            var used = nauos.Select(n => (n.Parameters[4] as StepRef?)?.Id).ToHashSet();
+            var used = occurrencesIn.SelectMany(g => g).Select(n => (n.Parameters[4] as StepRef?)?.Id).ToHashSet();
             var result = new List<IGeoObject>();
             var definitions = data.Values.Where(IsProductDefinition).OrderBy(e => e.Id).ToList();
             foreach (var pd in definitions.Where(pd => !used.Contains(pd.Id)))
-                if (Build(pd, ModOp.Identity, nauos, 0) is { } o) result.Add(o);
+                if (Build(pd, ModOp.Identity, 0) is { } o) result.Add(o);
             if (definitions.Count == 0)
             {
                 // No product structure: every solid by its own name.
@@ -90,17 +93,17 @@ namespace CADability.GeoObject
             return result;
         }
 
-        private IGeoObject Build(StepInstance pd, ModOp placement, List<StepInstance> nauos, int depth)
+        private IGeoObject Build(StepInstance pd, ModOp placement, int depth)
         {
             if (depth > 64) return null;
             string name = ProductName(pd);
             var own = Solids(pd, name).Select(s => Placed(s, placement, depth > 0)).ToList();
-            var children = nauos.Where(n => (n.Parameters[3] as StepRef?)?.Id == pd.Id).ToList();
+            var children = occurrencesIn[pd.Id].ToList();
             if (children.Count == 0 && own.Count <= 1) return own.FirstOrDefault();
             var block = new Block { Name = name };
             foreach (var s in own) block.Add(s);
             foreach (var nauo in children)
-                if (Get(nauo.Parameters[4]) is { } child && Build(child, placement * Transform(nauo, pd, child), nauos, depth + 1) is { } o)
+                if (Get(nauo.Parameters[4]) is { } child && Build(child, placement * Transform(nauo, pd, child), depth + 1) is { } o)
                     block.Add(o);
             return block.Count == 0 ? null : block;
         }
@@ -124,9 +127,8 @@ namespace CADability.GeoObject
         /// </summary>
         private ModOp Transform(StepInstance nauo, StepInstance parent, StepInstance child)
         {
-            foreach (var cdsr in OfType("CONTEXT_DEPENDENT_SHAPE_REPRESENTATION"))
+            foreach (var cdsr in placementsOf[nauo.Id])
             {
-                if (Get(Get(cdsr.Parameters[1])?.Parameters[2])?.Id != nauo.Id) continue;
                 var rr = Get(cdsr.Parameters[0]);
                 var relation = rr?.Part("REPRESENTATION_RELATIONSHIP");
                 var idt = Get(rr?.Part("REPRESENTATION_RELATIONSHIP_WITH_TRANSFORMATION")?[0]);
