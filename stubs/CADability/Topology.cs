@@ -107,9 +107,9 @@ namespace CADability.GeoObject
                     triangles = Cylinder(cylinder, rings, uv);
                     break;
                 default:
-                    var normal = surface is PlaneSurface plane ? plane.Normal : flatNormal;
-                    var location = surface is PlaneSurface p ? p.Location : all[0];
-                    var x = surface is PlaneSurface q ? q.DirectionX : Perpendicular(normal);
+                    var (location, normal, x) = surface is PlaneSurface plane
+                        ? (plane.Location, plane.Normal, plane.DirectionX)
+                        : (all[0], flatNormal, Perpendicular(flatNormal));
                     x = 1 / x.Length * x;
                     var y = normal ^ x;
                     y = 1 / y.Length * y;
