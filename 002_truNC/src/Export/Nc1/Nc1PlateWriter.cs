@@ -206,6 +206,6 @@ public static class Nc1PlateWriter
 	}
 
 	/// <summary>mm to two decimals (0.00, never -0.00).</summary>
-	private static string F(double v)
+	internal static string F(double v)
 		=> (Math.Abs(v) < 0.005 ? 0 : v).ToString("0.00", CultureInfo.InvariantCulture);
 }

@@ -25,7 +25,7 @@ public static class Nc1Writer
 		var sb = new StringBuilder();
 		void Line(string s) => sb.Append(s).Append('\n');
 		void Field(string s) => Line("  " + s);
-		void Num(double v) => Field(F(v));
+		void Num(double v) => Field(Nc1PlateWriter.F(v));
 
 		Line("ST");
 		Field("-");
@@ -60,7 +60,7 @@ public static class Nc1Writer
 		{
 			Line("BO");
 			// Depth 0 means through.
-			foreach (MemberHole h in member.Holes) Line($"  {h.Face}  {F(h.X)}  {F(h.Y)}  {F(h.Diameter)}  {F(0)}");
+			foreach (MemberHole h in member.Holes) Line($"  {h.Face}  {Nc1PlateWriter.F(h.X)}  {Nc1PlateWriter.F(h.Y)}  {Nc1PlateWriter.F(h.Diameter)}  {Nc1PlateWriter.F(0)}");
 		}
 
 		Line("EN");
@@ -70,8 +70,4 @@ public static class Nc1Writer
 	/// <summary>Writes the file to <paramref name="path"/>.</summary>
 	public static void Write(string path, IMember member, Nc1PartInfo info, bool codeBeforeName = false)
 		=> File.WriteAllText(path, Text(member, info, codeBeforeName), new UTF8Encoding(false));
-
-	/// <summary>mm to two decimals (0.00, never -0.00).</summary>
-	private static string F(double v)
-		=> (Math.Abs(v) < 0.005 ? 0 : v).ToString("0.00", CultureInfo.InvariantCulture);
 }
