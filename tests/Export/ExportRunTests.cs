@@ -97,13 +97,18 @@ public class ExportRunTests
 	public void A_blank_folder_fails_only_its_own_format()
 	{
 		var (vm, model) = Open();
-		var dialog = new ExportDialogModel(vm, ExportOptions.Default, Folders(dxf: " "));
+		var dialog = new ExportDialogModel(vm, ExportOptions.Default, Folders(dxf: ""));
+		File.WriteAllText("PLATE.dxf", "");   // in the current folder: a blank folder brings no question about it
 
-		var (run, message) = Export(dialog, model);
+		try
+		{
+			var (run, message) = Export(dialog, model);
 
-		Assert.Equal([ExportFormat.Dxf], run.Failed.Keys);
-		Assert.Contains("DXF: not written: could not create or use the folder  : no folder given", message);
-		Assert.Equal(2, run.Written.Count);
+			Assert.Equal([ExportFormat.Dxf], run.Failed.Keys);
+			Assert.Contains("DXF: not written: could not create or use the folder : no folder given", message);
+			Assert.Equal(2, run.Written.Count);
+		}
+		finally { File.Delete("PLATE.dxf"); }
 	}
 
 	[Fact]

@@ -90,11 +90,11 @@ public class ExporterTests
 	}
 
 	[Theory]
-	[InlineData(null, "beam.btl")]
+	[InlineData(null, "rafter.btl")]
 	[InlineData("2.3.1", "beam.btlx")]
 	public void The_beam_gives_one_BTL_file_with_its_drilling_and_end_cuts(string? btlx, string name)
 	{
-		var (model, part) = Open(StepFiles.Beam);
+		var (model, part) = Open(btlx == null ? StepFiles.Rafter : StepFiles.Beam);
 		var options = ExportOptions.Default with { BtlxVersion = btlx };
 		var folder = TempFolder.Make();
 
@@ -105,7 +105,12 @@ public class ExporterTests
 		var text = File.ReadAllText(report.File!);
 		if (btlx == null)
 		{
-			Assert.Contains("DESIGNATION: \"BEAM\"", text);
+			Assert.Contains("DESIGNATION: \"RAFTER\"", text);
+			// Placed at x = -500 and sloped: negative values are signed 8-character numbers too.
+			var fields = text.Split('\n').Single(l => l.StartsWith("TRANSFORMATION:"))[15..].Trim().Split(' ');
+			Assert.All(fields, f => Assert.Matches(@"^[OXY][XYZ]:(\d{8}|-\d{7})$", f));
+			var value = fields.ToDictionary(f => f[..2], f => int.Parse(f[3..]));
+			Assert.Equal((-50000, 866025, 500000), (value["OX"], value["XX"], value["XZ"]));
 			Assert.Contains("LENGTH: 00200000", text);
 			Assert.Equal(2, text.Split("PROCESSKEY:").Count(p => p.Contains("Cut\n") || p.Contains("Cut\r\n")));
 			Assert.Contains("PROCESSKEY: 4-040-1 Drilling", text);

@@ -1,8 +1,8 @@
 /*
  * Writes the STEP test files (ISO 10303-21, AP214 style) into a folder: a plate with two round
- * through-holes, a timber beam with a round drilling, an I-section member with root fillets and
- * two holes, an assembly of two plate copies and the beam with one copy hidden, the plate in
- * inches, and a text file that is not STEP. Solids are prisms of a 2D profile, with holes along
+ * through-holes, a timber beam with a round drilling (and the same beam placed at negative x and
+ * sloped), an I-section member with root fillets and two holes, an assembly of two plate copies
+ * and the beam with one copy hidden, the plate in inches, and a text file that is not STEP. Solids are prisms of a 2D profile, with holes along
  * the prism and holes across it between two of its side faces.
  */
 using System.Globalization;
@@ -18,6 +18,7 @@ public static class StepFiles
 
 	public static string Plate => Path.Combine(Folder, "plate.stp");
 	public static string Beam => Path.Combine(Folder, "beam.stp");
+	public static string Rafter => Path.Combine(Folder, "rafter.stp");
 	public static string Member => Path.Combine(Folder, "member.step");
 	public static string Assembly => Path.Combine(Folder, "assembly.stp");
 	public static string InchPlate => Path.Combine(Folder, "plate-inch.stp");
@@ -35,12 +36,14 @@ public static class StepFiles
 		}
 		Save("plate.stp", w => w.Part("PLATE", "Base plate", PlateSolid));
 		Save("plate-inch.stp", w => w.Part("PLATE", "", PlateSolid), 25.4);
-		Save("beam.stp", w => w.Part("BEAM", "", BeamSolid));
+		Save("beam.stp", w => w.Part("BEAM", "", w => BeamSolid(w, new Vec3(0, 0, 0), X)));
+		// The beam at x = -500, sloped 30° up along its length.
+		Save("rafter.stp", w => w.Part("RAFTER", "", w => BeamSolid(w, new Vec3(-500, 0, 0), new Vec3(Math.Sqrt(3) / 2, 0, 0.5))));
 		Save("member.step", w => w.Part("IPE200", "", MemberSolid));
 		Save("assembly.stp", w =>
 		{
 			var plate = w.Part("PLATE", "Base plate", PlateSolid);
-			var beam = w.Part("BEAM", "", BeamSolid);
+			var beam = w.Part("BEAM", "", w => BeamSolid(w, new Vec3(0, 0, 0), X));
 			w.Material(beam, "C24");
 			var asm = w.Assembly("ASM");
 			w.Place(asm, plate, new Vec3(0, 0, 0), X);
@@ -57,8 +60,8 @@ public static class StepFiles
 		new Vec3(0, 0, 0), X, Y, 10,
 		[(50, 50, 9), (150, 50, 9)], [], seamHoles: true);
 
-	/// <summary>2000 long along X, 80 wide, 120 high, drilled Ø16 down through at x 500, y 40.</summary>
-	static int BeamSolid(StepWriter w) => w.Prism("BEAM", Rectangle(2000, 80), new Vec3(0, 0, 0), X, Y, 120,
+	/// <summary>2000 long along <paramref name="x"/>, 80 wide, 120 high, drilled Ø16 through its height 500 along, 40 across.</summary>
+	static int BeamSolid(StepWriter w, Vec3 at, Vec3 x) => w.Prism("BEAM", Rectangle(2000, 80), at, x, Y, 120,
 		[(500, 40, 8)], [], seamHoles: false);
 
 	/// <summary>

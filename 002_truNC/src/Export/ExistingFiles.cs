@@ -23,7 +23,8 @@ public static class ExistingFiles
 	public static Dictionary<ExportTarget, string>? Resolve(IReadOnlyList<ExportTarget> targets, IExistingFilesPrompt prompt)
 	{
 		var renames = new Dictionary<ExportTarget, string>();
-		var existing = targets.Where(t => File.Exists(t.FullPath)).ToList();
+		// A target with a blank folder is never written (ExportRun.Folder fails it), so it asks nothing.
+		var existing = targets.Where(t => !string.IsNullOrWhiteSpace(t.Folder) && File.Exists(t.FullPath)).ToList();
 		var toRename = new List<ExportTarget>();
 		ExistingAnswer? forAll = null;
 		for (int i = 0; i < existing.Count; i++)

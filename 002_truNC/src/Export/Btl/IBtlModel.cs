@@ -106,7 +106,7 @@ namespace truNC.Export.Btl
         private static string Field(double value, double factor)
         {
             var s = ((long)Math.Round(Math.Round(value * factor, 3), MidpointRounding.AwayFromZero))
-                .ToString(CultureInfo.InvariantCulture).PadLeft(8, '0');
+                .ToString("00000000;-0000000", CultureInfo.InvariantCulture);
             if (s.Length > 8)
                 throw new InvalidOperationException($"{value} does not fit a BTL value of 8 characters (RANGE STANDARD).");
             return s;
