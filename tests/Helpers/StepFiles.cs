@@ -2,8 +2,9 @@
  * Writes the STEP test files (ISO 10303-21, AP214 style) into a folder: a plate with two round
  * through-holes, a timber beam with a round drilling (and the same beam placed at negative x and
  * sloped), an I-section member with root fillets and two holes, an assembly of two plate copies
- * and the beam with one copy hidden, the plate in inches, and a text file that is not STEP. Solids are prisms of a 2D profile, with holes along
- * the prism and holes across it between two of its side faces.
+ * and the beam with one copy hidden, the plate in inches, and a text file that is not STEP.
+ * Solids are prisms of a 2D profile, with holes along the prism and holes across it between two
+ * of its side faces.
  */
 using System.Globalization;
 using System.Text;
