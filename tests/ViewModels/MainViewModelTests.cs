@@ -108,6 +108,19 @@ public class MainViewModelTests
 		Assert.True(copy.IsChecked);                                   // still drawn and exported
 		vm.Selected = plate;
 		Assert.Equal([plate, copy], SceneSelection.For(vm).Highlighted);
+
+		// The listed row takes its copies along: unticked, ticked again, hidden.
+		plate.IsChecked = false;
+		Assert.False(copy.IsChecked);
+		plate.IsChecked = true;
+		Assert.True(copy.IsChecked);
+		vm.Hide(plate);
+		Assert.Equal([beam], asm.Children);
+		Assert.True(copy.IsHidden);
+		Assert.False(copy.IsChecked);
+
+		vm.Unhide(plate);
+		vm.Unhide(copy);
 		vm.HideDuplicates = false;
 		Assert.Equal([plate, copy, beam], asm.Children);
 		Assert.Empty(plate.HiddenCopies);

@@ -113,7 +113,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 	/// <summary>Hides every node the file marks hidden.</summary>
 	public void HideFromFile() => Hide(_all.Where(n => n.Node.HiddenInFile));
 
-	public void Hide(TreeNodeViewModel node) => Hide([node]);
+	public void Hide(TreeNodeViewModel node) => Hide(WithCopies(node));
 
 	public void Unhide(TreeNodeViewModel node)
 	{
@@ -187,8 +187,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
 	/// <summary>A tick from the tree's box: parts below an assembly take it; null is ignored.</summary>
 	internal void Check(TreeNodeViewModel node, bool? value)
 	{
-		if (value is bool on) SetTicks(node.SelfAndDescendants().Select(n => (n, on)), raise: node);
+		if (value is bool on) SetTicks(WithCopies(node).Select(n => (n, on)), raise: node);
 	}
+
+	/// <summary>
+	/// The node's subtree and every copy a row in it stands for under Hide Duplicates, which
+	/// takes the row's tick or Hide too: unticking the one POST row listed for three posts
+	/// unticks all three.
+	/// </summary>
+	static IEnumerable<TreeNodeViewModel> WithCopies(TreeNodeViewModel node) =>
+		node.SelfAndDescendants().SelectMany(n => n.Copies.Prepend(n)).ToList();
 
 	/// <summary>
 	/// Sets the ticks of the given nodes without children of their own; a hidden one stays
