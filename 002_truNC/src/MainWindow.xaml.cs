@@ -573,6 +573,7 @@ public partial class MainWindow : Window
         // Swapping the DataContext rebinds the tree, the empty-state texts, the toggles and the
         // status bar to this view model.
         DataContext = _vm;
+        ShowProperties();
         _vm.PropertyChanged += Vm_PropertyChanged;
         // After _vm is set, so the nodes watched are this tab's.
         Watch();
@@ -1851,6 +1852,7 @@ public partial class MainWindow : Window
 
     private void SelectionChanged()
     {
+        ShowProperties();
         // The same content RefreshScene would draw.
         var content = SceneSelection.For(_vm, _faces);
         if (!content.Parts.SequenceEqual(_drawn))
