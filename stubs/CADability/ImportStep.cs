@@ -2,9 +2,10 @@
  * A small working replacement for CADability's STEP import, written from truNC's calls and the
  * public ISO 10303-21 / AP203 / AP214 standard. Read parses the file, then builds one solid per
  * MANIFOLD_SOLID_BREP of each product, in millimetres whatever unit the file declares (an inch
- * file is scaled by 25.4). With HierarchyToBlocks each assembly becomes a Block named by its
+ * file is scaled by 25.4). With HierarchyToBlocks each product becomes a Block named by its
  * PRODUCT's name, holding its own solids and then one object per NEXT_ASSEMBLY_USAGE_OCCURRENCE in
- * entity-id order. Every occurrence gets its own solid, placed in the root's coordinates, with
+ * entity-id order: a part is a Block holding its solid, an assembly of one part a Block holding
+ * that Block. Every occurrence gets its own solid, placed in the root's coordinates, with
  * that placement kept in its UserData under "STEP.Location". Planes and cylinders are read
  * exactly, lines, circles and ellipses too; a B-spline edge is followed through sampled points.
  * What cannot be read is noted in Problems by entity id and skipped; text that is not Part 21
@@ -99,7 +100,6 @@ namespace CADability.GeoObject
             string name = ProductName(pd);
             var own = Solids(pd, name).Select(s => Placed(s, placement, depth > 0)).ToList();
             var children = occurrencesIn[pd.Id].ToList();
-            if (children.Count == 0 && own.Count <= 1) return own.FirstOrDefault();
             var block = new Block { Name = name };
             foreach (var s in own) block.Add(s);
             foreach (var nauo in children)

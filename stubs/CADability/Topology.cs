@@ -249,13 +249,18 @@ namespace CADability.GeoObject
         {
             List<PolygonPoint> Polygon(List<(GeoPoint2D P, int Index)> loop)
             {
+                // Each point is put on a 1e-6 grid, so that a placed copy, whose points are the
+                // original's give or take rounding noise, passes the very same points to the sweep.
                 var points = new List<PolygonPoint>();
                 foreach (var (p, i) in loop)
-                    if (points.Count == 0 || !Same(points[^1], p)) points.Add(new PolygonPoint(p.x, p.y, i));
-                while (points.Count > 1 && Same(points[0], new GeoPoint2D(points[^1].X, points[^1].Y))) points.RemoveAt(points.Count - 1);
+                {
+                    var q = new PolygonPoint(Math.Round(p.x * 1e6) / 1e6, Math.Round(p.y * 1e6) / 1e6, i);
+                    if (points.Count == 0 || !Same(points[^1], q)) points.Add(q);
+                }
+                while (points.Count > 1 && Same(points[0], points[^1])) points.RemoveAt(points.Count - 1);
                 return points;
             }
-            static bool Same(PolygonPoint a, GeoPoint2D b) => Math.Abs(a.X - b.x) < 1e-9 && Math.Abs(a.Y - b.y) < 1e-9;
+            static bool Same(PolygonPoint a, PolygonPoint b) => a.X == b.X && a.Y == b.Y;
 
             var result = new List<int>();
             var outer = Polygon(loops[outline]);
@@ -267,10 +272,35 @@ namespace CADability.GeoObject
                 if (hole is { Count: >= 3 }) polygon.AddHole(new Polygon(hole));
             }
             try { P2T.Triangulate(polygon); }
-            catch (Exception) { return result; }
+            catch (Exception)
+            {
+                // The sweep gave up on a point it finds on an edge. The face is not dropped: its
+                // points are triangulated without the edges as constraints, and the triangles whose
+                // middle lies inside the outline and in no hole are kept.
+                var rings = loops.Select(Polygon).Where(r => r.Count >= 3).ToList();
+                var set = new PointSet(rings.SelectMany(r => r).Select(p => new TriangulationPoint(p.X, p.Y, p.Index)).ToList());
+                P2T.Triangulate(set);
+                foreach (var t in set.Triangles)
+                {
+                    double x = t.Points.Sum(p => p.X) / 3, y = t.Points.Sum(p => p.Y) / 3;
+                    if (rings.Count(r => Encloses(r, x, y)) % 2 == 1)
+                        for (int k = 0; k < 3; k++) result.Add(t.Points[k].Index);
+                }
+                return result;
+            }
             foreach (var t in polygon.Triangles)
                 for (int k = 0; k < 3; k++) result.Add(t.Points[k].Index);
             return result;
+        }
+
+        /// <summary>Whether (x, y) lies inside the ring: a ray to the right crosses it an odd number of times.</summary>
+        private static bool Encloses(List<PolygonPoint> ring, double x, double y)
+        {
+            bool inside = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+                if ((ring[i].Y > y) != (ring[j].Y > y) && x < ring[j].X + (y - ring[j].Y) * (ring[i].X - ring[j].X) / (ring[i].Y - ring[j].Y))
+                    inside = !inside;
+            return inside;
         }
 
         /// <summary>The normal of a ring by Newell's method: it points to where the ring runs counter-clockwise.</summary>

@@ -45,7 +45,7 @@ public class ExportRunTests
 		Assert.Empty(run.Failed);
 		Assert.Equal([Path.Combine(folders.Dxf, "PLATE.dxf"), Path.Combine(folders.Nc1, "IPE200.nc1"), Path.Combine(folders.Btl, "assembly.btl")], run.Written);
 		Assert.All(run.Written, f => Assert.True(File.Exists(f)));
-		Assert.Contains($"DXF: 1 file written to {folders.Dxf}:\n  PLATE.dxf   (quantity 2)", message);
+		Assert.Contains($"DXF: 1 file written to {folders.Dxf}:\n  PLATE.dxf   (quantity 3)", message);
 		Assert.Contains($".nc1: 1 file written to {folders.Nc1}:\n  IPE200.nc1   (quantity 1)", message);
 		Assert.Contains($"BTL: {Path.Combine(folders.Btl, "assembly.btl")} written (folder created): 1 part, 1 piece:\n  BEAM   (quantity 1)", message);
 		Assert.DoesNotContain("Not exported", message);
@@ -83,13 +83,13 @@ public class ExportRunTests
 
 		dialog.SetAll(ExportFormat.Nc1);
 		var (run, nc1) = Export(dialog, model);
-		Assert.Contains("  PLATE.nc1   (quantity 2)" + ExportRun.Nc1ForcedText, nc1);
+		Assert.Contains("  PLATE.nc1   (quantity 3)" + ExportRun.Nc1ForcedText, nc1);
 		Assert.Equal("  B", File.ReadAllLines(run.Written[0])[8]);
 
 		dialog.SetAll(ExportFormat.Btl);
 		var (_, btl) = Export(dialog, model);
-		Assert.Contains("3 parts, 4 pieces", btl);
-		Assert.Contains("  PLATE   (quantity 2)" + ExportRun.BtlForcedText, btl);
+		Assert.Contains("3 parts, 5 pieces", btl);
+		Assert.Contains("  PLATE   (quantity 3)" + ExportRun.BtlForcedText, btl);
 		Assert.Contains("  BEAM   (quantity 1)\n", btl);
 	}
 

@@ -2,7 +2,8 @@
  * Writes the STEP test files (ISO 10303-21, AP214 style) into a folder: a plate with two round
  * through-holes, a timber beam with a round drilling (and the same beam placed at negative x and
  * sloped), an I-section member with root fillets and two holes, an assembly of two plate copies
- * and the beam with one copy hidden, the plate in inches, and a text file that is not STEP.
+ * (the second turned about Z and hidden), the beam and a sub-assembly holding one plate turned
+ * about X and hidden, the plate in inches, and a text file that is not STEP.
  * Solids are prisms of a 2D profile, with holes along the prism and holes across it between two
  * of its side faces.
  */
@@ -48,9 +49,14 @@ public static class StepFiles
 			w.Material(beam, "C24");
 			var asm = w.Assembly("ASM");
 			w.Place(asm, plate, new Vec3(0, 0, 0), X);
-			var hidden = w.Place(asm, plate, new Vec3(500, 300, 0), Y);   // turned a quarter about Z
+			// Turned a quarter about Z, with the rounding noise CAD systems write (cos 90° = 6e-17).
+			var hidden = w.Place(asm, plate, new Vec3(500, 300, 0), new Vec3(Math.Cos(Math.PI / 2), Math.Sin(Math.PI / 2), 0));
 			w.Place(asm, beam, new Vec3(0, 500, 0), X);
-			w.Hide(hidden, plate);
+			w.Hide(plate, hidden);
+			// An assembly of one part: a plate turned half a turn about X, hidden in the file.
+			var cap = w.Assembly("CAP");
+			var capPlate = w.Place(cap, plate, new Vec3(0, 0, 10), X, new Vec3(0, Math.Sin(Math.PI), Math.Cos(Math.PI)));
+			w.Hide(plate, w.Place(asm, cap, new Vec3(0, -300, 0), X), capPlate);
 		});
 		File.WriteAllText(Path.Combine(folder, "broken.stp"), "This is a text file, not a STEP file.\n");
 		return folder;
@@ -169,29 +175,32 @@ public static class StepFiles
 		readonly Dictionary<int, int> _assemblyPds = [];
 		readonly Dictionary<int, List<int>> _assemblyItems = [];
 
-		/// <summary>Places a part in an assembly, its x axis turned to <paramref name="x"/> about Z.</summary>
-		public int Place(int assembly, int part, Vec3 at, Vec3 x)
+		/// <summary>Places a part or an assembly in an assembly, its axes turned to <paramref name="x"/> and <paramref name="z"/> (Z when not given).</summary>
+		public int Place(int assembly, int part, Vec3 at, Vec3 x, Vec3? z = null)
 		{
-			var placement = Axes(at, Z, x);
+			var placement = Axes(at, z ?? Z, x);
 			if (!_assemblyItems.TryGetValue(assembly, out var items)) _assemblyItems[assembly] = items = [_parts[assembly].Origin];
 			items.Add(placement);
 			var nauo = Add($"NEXT_ASSEMBLY_USAGE_OCCURRENCE('{_next}','','',#{assembly},#{part},$)");
 			var pds = Add($"PRODUCT_DEFINITION_SHAPE('','',#{nauo})");
 			var idt = Add($"ITEM_DEFINED_TRANSFORMATION('','',#{_parts[part].Origin},#{placement})");
-			// The assembly's own representation is written last, so it is referenced ahead here.
-			var rr = Add($"(REPRESENTATION_RELATIONSHIP('','',#{_parts[part].Sr},#ASM{assembly}) " +
+			// An assembly's own representation is written last, so it is referenced ahead here.
+			var rr = Add($"(REPRESENTATION_RELATIONSHIP('','',#{(_assemblyPds.ContainsKey(part) ? "ASM" + part : _parts[part].Sr)},#ASM{assembly}) " +
 				$"REPRESENTATION_RELATIONSHIP_WITH_TRANSFORMATION(#{idt}) SHAPE_REPRESENTATION_RELATIONSHIP())");
 			Add($"CONTEXT_DEPENDENT_SHAPE_REPRESENTATION(#{rr},#{pds})");
 			_rrOfNauo[nauo] = rr;
 			return nauo;
 		}
 
-		/// <summary>Hides one occurrence the way CAD systems write it: an INVISIBILITY of an over-riding styled item.</summary>
-		public void Hide(int nauo, int part)
+		/// <summary>
+		/// Hides a part reached through the occurrences of <paramref name="route"/>, from the top, the
+		/// way CAD systems write it: an INVISIBILITY of an over-riding styled item.
+		/// </summary>
+		public void Hide(int part, params int[] route)
 		{
 			var style = Add("PRESENTATION_STYLE_ASSIGNMENT(())");
 			var styled = Add($"STYLED_ITEM('',(#{style}),#{_parts[part].Brep})");
-			var over = Add($"CONTEXT_DEPENDENT_OVER_RIDING_STYLED_ITEM('',(#{style}),#{_parts[part].Brep},#{styled},(#{_rrOfNauo[nauo]}))");
+			var over = Add($"CONTEXT_DEPENDENT_OVER_RIDING_STYLED_ITEM('',(#{style}),#{_parts[part].Brep},#{styled},({string.Join(",", route.Select(n => "#" + _rrOfNauo[n]))}))");
 			Add($"INVISIBILITY((#{over}))");
 		}
 
@@ -209,7 +218,7 @@ public static class StepFiles
 			{
 				var sr = Add($"SHAPE_REPRESENTATION('',({string.Join(",", items.Select(i => "#" + i))}),#{Context()})");
 				Add($"SHAPE_DEFINITION_REPRESENTATION(#{_assemblyPds[assembly]},#{sr})");
-				_data.Replace($"#ASM{assembly})", $"#{sr})");
+				_data.Replace($"#ASM{assembly})", $"#{sr})").Replace($"#ASM{assembly},", $"#{sr},");
 			}
 			return "ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION(('truNC test'),'2;1');\n" +
 				"FILE_NAME('test.stp','2026-01-01T00:00:00',(''),(''),'','','');\nFILE_SCHEMA(('AUTOMOTIVE_DESIGN'));\nENDSEC;\n" +

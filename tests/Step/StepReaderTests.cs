@@ -20,11 +20,12 @@ public class StepReaderTests
 
 		var root = Assert.Single(model.Roots);
 		Assert.Equal(("ASM", NodeKind.Assembly), (root.Name, root.Kind));
-		Assert.Equal(["PLATE", "PLATE", "BEAM"], root.Children.Select(c => c.Name));
-		Assert.Equal([false, true, false], root.Children.Select(c => c.HiddenInFile));
-		var (hidden, path) = Assert.Single(HiddenInFile.Topmost(model));
-		Assert.Same(root.Children[1], hidden);
-		Assert.Equal("PLATE", path);
+		Assert.Equal(["PLATE", "PLATE", "BEAM", "CAP"], root.Children.Select(c => c.Name));
+		Assert.Equal([false, true, false, false], root.Children.Select(c => c.HiddenInFile));
+		// CAP holds one part: it keeps its level, and the route CAP > PLATE the file hides finds it.
+		var cap = root.Children[3];
+		Assert.Equal(("CAP", NodeKind.Assembly, "PLATE"), (cap.Name, cap.Kind, Assert.Single(cap.Children).Name));
+		Assert.Equal([(root.Children[1], "PLATE"), (cap.Children[0], "CAP > PLATE")], HiddenInFile.Topmost(model));
 		Assert.Equal("millimetre", model.LengthUnit);
 		Assert.Equal("C24", PartProperties.MaterialOf("BEAM", model));
 		Assert.Equal("Not in file", PartProperties.MaterialOf("PLATE", model));
@@ -35,10 +36,17 @@ public class StepReaderTests
 		var (plate, copy, beam) = (root.Children[0], root.Children[1], root.Children[2]);
 		Assert.Equal((9, 14), (plate.Geometry!.Brep.Faces.Count, plate.Geometry.Brep.Vertices.Count));
 		Assert.Equal((7, 10), (beam.Geometry!.Brep.Faces.Count, beam.Geometry.Brep.Vertices.Count));
-		Assert.True(Congruence.SameShape(plate.Geometry, copy.Geometry));
 		Assert.False(Congruence.SameShape(plate.Geometry, beam.Geometry));
-		// The copy is turned a quarter about Z and moved to (500, 300): the plate's corner (200, 0) lands at (500, 500).
+		// The copy turned a quarter about Z and moved to (500, 300) has the plate's corner (200, 0) at (500, 500); the
+		// one turned half about X and moved to (0, -300, 10) has it at (200, -300, 10). Each face keeps its area.
 		Assert.Contains(Points(copy), p => (p - new Vec3(500, 500, 0)).Length < 1e-9);
+		Assert.Contains(Points(cap.Children[0]), p => (p - new Vec3(200, -300, 10)).Length < 1e-9);
+		static IEnumerable<double> Areas(AssemblyNode n) => n.Geometry!.Brep.Faces.Select(f => Math.Round(f.Area, 6));
+		Assert.All([copy, cap.Children[0]], c =>
+		{
+			Assert.True(Congruence.SameShape(plate.Geometry, c.Geometry));
+			Assert.Equal(Areas(plate), Areas(c));
+		});
 		Assert.Contains(Points(beam), p => (p - new Vec3(2000, 580, 120)).Length < 1e-9);
 	}
 

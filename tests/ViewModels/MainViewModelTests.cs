@@ -8,7 +8,7 @@ using Xunit;
 
 namespace truNC.Tests.ViewModels;
 
-/// <summary>The tree of the STEP test assembly (ASM: PLATE, PLATE hidden in the file, BEAM), driven as MainWindow drives it.</summary>
+/// <summary>The tree of the STEP test assembly (ASM: PLATE, PLATE hidden in the file, BEAM, CAP: PLATE hidden in the file), driven as MainWindow drives it.</summary>
 public class MainViewModelTests
 {
 	static MainViewModel Load(bool allowHiddenExport = false, bool sort = false)
@@ -31,17 +31,18 @@ public class MainViewModelTests
 	public void Loading_lists_every_node_ticked_and_the_export_parts_group_the_copies()
 	{
 		var vm = Load();
-		var (asm, plate, copy, beam) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3]);
+		var (asm, plate, copy, beam, cap, capPlate) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3], vm.AllNodes[4], vm.AllNodes[5]);
 
 		Assert.True(vm.HasFile);
-		Assert.Equal(["ASM", "PLATE", "PLATE", "BEAM"], vm.AllNodes.Select(n => n.Name));
+		Assert.Equal(["ASM", "PLATE", "PLATE", "BEAM", "CAP", "PLATE"], vm.AllNodes.Select(n => n.Name));
 		Assert.All(vm.AllNodes, n => Assert.True(n.IsChecked));
 		Assert.Same(asm, Assert.Single(vm.Roots));
-		Assert.Equal([plate, copy, beam], asm.Children);
-		Assert.Equal("assembly.stp: 3 parts", vm.FileStatusText);
+		Assert.Equal([plate, copy, beam, cap], asm.Children);
+		Assert.Equal([capPlate], cap.Children);
+		Assert.Equal("assembly.stp: 4 parts", vm.FileStatusText);
 		var parts = ExportSelection.CheckedParts(vm);
-		Assert.Equal([("PLATE", 2, "ASM"), ("BEAM", 1, "ASM")], parts.Select(p => (p.Name, p.Quantity, p.Group)));
-		Assert.Equal([plate.Node, copy.Node], parts[0].AllCopies);
+		Assert.Equal([("PLATE", 3, "ASM"), ("BEAM", 1, "ASM")], parts.Select(p => (p.Name, p.Quantity, p.Group)));
+		Assert.Equal([plate.Node, copy.Node, capPlate.Node], parts[0].AllCopies);
 	}
 
 	[Fact]
@@ -65,17 +66,18 @@ public class MainViewModelTests
 	public void Hidden_nodes_are_unticked_unlisted_and_tickable_only_when_hidden_export_is_allowed()
 	{
 		var vm = Load();
-		var (asm, plate, copy, beam) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3]);
+		var (asm, plate, copy, beam, cap, capPlate) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3], vm.AllNodes[4], vm.AllNodes[5]);
 
 		vm.HideFromFile();
-		Assert.True(copy.IsHidden);
-		Assert.False(copy.IsChecked);
+		Assert.All([copy, capPlate], n => Assert.True(n.IsHidden && n.IsChecked == false));
+		Assert.False(cap.IsChecked);
 		Assert.Null(asm.IsChecked);
-		Assert.Equal([plate, beam], asm.Children);
+		Assert.Equal([plate, beam, cap], asm.Children);
+		Assert.Empty(cap.Children);
 		copy.IsChecked = true;                  // refused
 		Assert.False(copy.IsChecked);
 		vm.ShowHidden = true;
-		Assert.Equal([plate, copy, beam], asm.Children);
+		Assert.Equal([plate, copy, beam, cap], asm.Children);
 		Assert.Equal(["PLATE"], SceneSelection.For(vm).Parts.Where(p => p.Name == "PLATE").Select(p => p.Name));
 
 		vm.Hide(beam);
@@ -97,33 +99,31 @@ public class MainViewModelTests
 	public void Hide_Duplicates_lists_one_copy_and_ShownFor_finds_it()
 	{
 		var vm = Load();
-		var (asm, plate, copy, beam) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3]);
+		var (asm, plate, copy, beam, cap, capPlate) = (vm.AllNodes[0], vm.AllNodes[1], vm.AllNodes[2], vm.AllNodes[3], vm.AllNodes[4], vm.AllNodes[5]);
 
-		Assert.Equal(1, Duplicates.Count(Duplicates.Find(vm)));
+		// The copies turned about Z and about X are found as copies of the plate.
+		Assert.Equal([plate, copy, capPlate], Assert.Single(Duplicates.Find(vm)).Copies);
 		vm.HideDuplicates = true;
-		Assert.Equal([plate, beam], asm.Children);
-		Assert.Equal([copy], plate.HiddenCopies);
-		Assert.Same(plate, vm.ShownFor(copy));
+		Assert.Equal([plate, beam, cap], asm.Children);
+		Assert.Equal([copy, capPlate], plate.HiddenCopies);
+		Assert.Same(plate, vm.ShownFor(capPlate));
 		Assert.Same(beam, vm.ShownFor(beam));
 		Assert.True(copy.IsChecked);                                   // still drawn and exported
 		vm.Selected = plate;
-		Assert.Equal([plate, copy], SceneSelection.For(vm).Highlighted);
+		Assert.Equal([plate, copy, capPlate], SceneSelection.For(vm).Highlighted);
+		vm.HideDuplicates = false;
+		Assert.Equal([plate, copy, beam, cap], asm.Children);
+		Assert.Empty(plate.HiddenCopies);
 
 		// The listed row takes its copies along: unticked, ticked again, hidden.
+		vm.HideDuplicates = true;
 		plate.IsChecked = false;
-		Assert.False(copy.IsChecked);
+		Assert.All([copy, capPlate], c => Assert.False(c.IsChecked));
 		plate.IsChecked = true;
-		Assert.True(copy.IsChecked);
+		Assert.All([copy, capPlate], c => Assert.True(c.IsChecked));
 		vm.Hide(plate);
-		Assert.Equal([beam], asm.Children);
-		Assert.True(copy.IsHidden);
-		Assert.False(copy.IsChecked);
-
-		vm.Unhide(plate);
-		vm.Unhide(copy);
-		vm.HideDuplicates = false;
-		Assert.Equal([plate, copy, beam], asm.Children);
-		Assert.Empty(plate.HiddenCopies);
+		Assert.Equal([beam, cap], asm.Children);
+		Assert.All([copy, capPlate], c => Assert.True(c.IsHidden && c.IsChecked == false));
 	}
 
 	[Fact]
@@ -138,12 +138,12 @@ public class MainViewModelTests
 
 		Assert.True(vm.Isolate(beam));
 		Assert.False(vm.Isolate(beam));
-		Assert.Equal(["PLATE=False isolating"], ticks);                   // ASM stays mixed
+		Assert.Equal(["PLATE=False isolating", "PLATE=False isolating", "CAP=False isolating"], ticks);   // ASM stays mixed
 		Assert.Equal(["IsolatedNode BEAM True", "IsIsolated BEAM True"], raised);
 		Assert.Equal("1 part shown: BEAM | isolated: BEAM", SceneSelection.Describe(SceneSelection.For(vm)));
 		Assert.True(vm.Unisolate());
-		Assert.Equal([true, true, false, true], vm.AllNodes.Select(n => n.IsChecked == true || n.IsChecked == null && n.IsAssembly));
-		Assert.Equal("PLATE=True isolating", ticks[1]);
+		Assert.Equal([true, true, false, true, true, true], vm.AllNodes.Select(n => n.IsChecked == true || n.IsChecked == null && n.IsAssembly));
+		Assert.Equal("PLATE=True isolating", ticks[3]);
 		Assert.False(vm.ChangingIsolation);
 		Assert.False(vm.Unisolate());
 		Assert.DoesNotContain(raised, r => r.StartsWith("Selected"));
@@ -155,14 +155,14 @@ public class MainViewModelTests
 		var vm = Load(sort: true);
 		var (asm, plate) = (vm.AllNodes[0], vm.AllNodes[1]);
 
-		Assert.Equal(["BEAM", "PLATE", "PLATE"], asm.Children.Select(c => c.Name));
+		Assert.Equal(["BEAM", "CAP", "PLATE", "PLATE"], asm.Children.Select(c => c.Name));
 		Assert.False(vm.Rename(plate, "  "));
 		Assert.False(vm.Rename(plate, "PLATE"));
 		Assert.False(vm.Rename(plate, null));
 		Assert.True(vm.Rename(plate, " Alpha "));
 		Assert.Equal(("Alpha", "PLATE"), (plate.Name, plate.FileName));
-		Assert.Equal(["Alpha", "BEAM", "PLATE"], asm.Children.Select(c => c.Name));
-		Assert.Equal("3 parts shown: Alpha; PLATE; BEAM", SceneSelection.Describe(SceneSelection.For(vm)));
+		Assert.Equal(["Alpha", "BEAM", "CAP", "PLATE"], asm.Children.Select(c => c.Name));
+		Assert.Equal("4 parts shown: Alpha; PLATE; BEAM; PLATE", SceneSelection.Describe(SceneSelection.For(vm)));
 	}
 
 	[Fact]
