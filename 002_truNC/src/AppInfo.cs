@@ -9,7 +9,7 @@ namespace truNC;
 /// <summary>Facts about the program itself.</summary>
 public static class AppInfo
 {
-	/// <summary>The version alone, such as "1.0.0"; callers put "truNC " before it.</summary>
-	public static string VersionText { get; } =
-		typeof(AppInfo).Assembly.GetName().Version is { } v ? $"{v.Major}.{v.Minor}.{v.Build}" : "0.0.0";
+    /// <summary>The version alone, such as "1.0.0"; callers put "truNC " before it.</summary>
+    public static string VersionText { get; } =
+        typeof(AppInfo).Assembly.GetName().Version is { } v ? $"{v.Major}.{v.Minor}.{v.Build}" : "0.0.0";
 }

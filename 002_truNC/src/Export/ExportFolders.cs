@@ -7,10 +7,10 @@ namespace truNC.Export;
 /// <summary>Where each format's files go.</summary>
 public sealed record ExportFolders(string Dxf, string Nc1, string Btl)
 {
-	/// <summary>Every format into the model file's own folder.</summary>
-	public static ExportFolders DefaultFor(string modelPath)
-	{
-		var folder = Path.GetDirectoryName(Path.GetFullPath(modelPath)) ?? "";
-		return new ExportFolders(folder, folder, folder);
-	}
+    /// <summary>Every format into the model file's own folder.</summary>
+    public static ExportFolders DefaultFor(string modelPath)
+    {
+        var folder = Path.GetDirectoryName(Path.GetFullPath(modelPath)) ?? "";
+        return new ExportFolders(folder, folder, folder);
+    }
 }

@@ -14,89 +14,89 @@ namespace truNC.ViewModels;
 /// <summary>A node of the assembly tree as the window shows it.</summary>
 public sealed class TreeNodeViewModel : INotifyPropertyChanged
 {
-	readonly MainViewModel _owner;
-	string _name;
-	bool _isHidden, _isSelected, _isExpanded, _isRenaming;
+    readonly MainViewModel _owner;
+    string _name;
+    bool _isHidden, _isSelected, _isExpanded, _isRenaming;
 
-	internal TreeNodeViewModel(MainViewModel owner, AssemblyNode node, TreeNodeViewModel? parent)
-	{
-		_owner = owner;
-		Node = node;
-		Parent = parent;
-		_name = node.Name;
-	}
+    internal TreeNodeViewModel(MainViewModel owner, AssemblyNode node, TreeNodeViewModel? parent)
+    {
+        _owner = owner;
+        Node = node;
+        Parent = parent;
+        _name = node.Name;
+    }
 
-	public AssemblyNode Node { get; }
+    public AssemblyNode Node { get; }
 
-	/// <summary>The name in the file, which export faces are stored under; Rename leaves it alone.</summary>
-	public string FileName => Node.Name;
+    /// <summary>The name in the file, which export faces are stored under; Rename leaves it alone.</summary>
+    public string FileName => Node.Name;
 
-	public TreeNodeViewModel? Parent { get; }
+    public TreeNodeViewModel? Parent { get; }
 
-	public bool IsAssembly => Node.Kind == NodeKind.Assembly;
+    public bool IsAssembly => Node.Kind == NodeKind.Assembly;
 
-	/// <summary>The name shown and exported; changed through MainViewModel.Rename.</summary>
-	public string Name
-	{
-		get => _name;
-		internal set { _name = value; Raise(nameof(Name)); }
-	}
+    /// <summary>The name shown and exported; changed through MainViewModel.Rename.</summary>
+    public string Name
+    {
+        get => _name;
+        internal set { _name = value; Raise(nameof(Name)); }
+    }
 
-	/// <summary>A part is ticked or not; an assembly is null when its children are mixed.</summary>
-	public bool? IsChecked
-	{
-		get => Tick;
-		set => _owner.Check(this, value);
-	}
+    /// <summary>A part is ticked or not; an assembly is null when its children are mixed.</summary>
+    public bool? IsChecked
+    {
+        get => Tick;
+        set => _owner.Check(this, value);
+    }
 
-	/// <summary>The stored tick, set by the view model only.</summary>
-	internal bool? Tick { get; set; } = true;
+    /// <summary>The stored tick, set by the view model only.</summary>
+    internal bool? Tick { get; set; } = true;
 
-	/// <summary>Greyed in the tree, unticked, not drawn and not exported.</summary>
-	public bool IsHidden
-	{
-		get => _isHidden;
-		internal set { if (_isHidden != value) { _isHidden = value; Raise(nameof(IsHidden)); } }
-	}
+    /// <summary>Greyed in the tree, unticked, not drawn and not exported.</summary>
+    public bool IsHidden
+    {
+        get => _isHidden;
+        internal set { if (_isHidden != value) { _isHidden = value; Raise(nameof(IsHidden)); } }
+    }
 
-	public bool IsSelected
-	{
-		get => _isSelected;
-		set { if (_isSelected != value) { _isSelected = value; Raise(nameof(IsSelected)); } }
-	}
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set { if (_isSelected != value) { _isSelected = value; Raise(nameof(IsSelected)); } }
+    }
 
-	public bool IsExpanded
-	{
-		get => _isExpanded;
-		set { if (_isExpanded != value) { _isExpanded = value; Raise(nameof(IsExpanded)); } }
-	}
+    public bool IsExpanded
+    {
+        get => _isExpanded;
+        set { if (_isExpanded != value) { _isExpanded = value; Raise(nameof(IsExpanded)); } }
+    }
 
-	public bool IsRenaming
-	{
-		get => _isRenaming;
-		set { if (_isRenaming != value) { _isRenaming = value; Raise(nameof(IsRenaming)); } }
-	}
+    public bool IsRenaming
+    {
+        get => _isRenaming;
+        set { if (_isRenaming != value) { _isRenaming = value; Raise(nameof(IsRenaming)); } }
+    }
 
-	/// <summary>Every child in the file, in file order, listed or not.</summary>
-	internal List<TreeNodeViewModel> AllChildren { get; } = [];
+    /// <summary>Every child in the file, in file order, listed or not.</summary>
+    internal List<TreeNodeViewModel> AllChildren { get; } = [];
 
-	/// <summary>The children the tree lists, in display order.</summary>
-	public ObservableCollection<TreeNodeViewModel> Children { get; } = [];
+    /// <summary>The children the tree lists, in display order.</summary>
+    public ObservableCollection<TreeNodeViewModel> Children { get; } = [];
 
-	/// <summary>The other copies of this part that Hide Duplicates leaves out of the tree.</summary>
-	public IEnumerable<TreeNodeViewModel> HiddenCopies => Copies;
-	internal List<TreeNodeViewModel> Copies { get; } = [];
+    /// <summary>The other copies of this part that Hide Duplicates leaves out of the tree.</summary>
+    public IEnumerable<TreeNodeViewModel> HiddenCopies => Copies;
+    internal List<TreeNodeViewModel> Copies { get; } = [];
 
-	/// <summary>This node, then every node below it in file order, listed or not.</summary>
-	public IEnumerable<TreeNodeViewModel> SelfAndDescendants()
-	{
-		yield return this;
-		foreach (var child in AllChildren)
-			foreach (var node in child.SelfAndDescendants())
-				yield return node;
-	}
+    /// <summary>This node, then every node below it in file order, listed or not.</summary>
+    public IEnumerable<TreeNodeViewModel> SelfAndDescendants()
+    {
+        yield return this;
+        foreach (var child in AllChildren)
+            foreach (var node in child.SelfAndDescendants())
+                yield return node;
+    }
 
-	public event PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
-	internal void Raise(string property) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
+    internal void Raise(string property) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
 }

@@ -12,29 +12,29 @@ namespace truNC.Export.Dxf;
 /// profile (the plate seen from its other large face, or a face profile); ExportFace is 1-based.
 /// </summary>
 public sealed record DxfPlanItem(
-	ExportPart Part,
-	string? FileName,
-	PlateResult Plate,
-	PlateProfile? Profile,
-	int? ExportFace,
-	bool IsFaceProfile,
-	string? SkipReason = null,
-	string? ExportFaceNote = null,
-	bool Forced = false)
+    ExportPart Part,
+    string? FileName,
+    PlateResult Plate,
+    PlateProfile? Profile,
+    int? ExportFace,
+    bool IsFaceProfile,
+    string? SkipReason = null,
+    string? ExportFaceNote = null,
+    bool Forced = false)
 {
-	/// <summary>A file will be written for this part.</summary>
-	public bool WillWrite => FileName != null;
+    /// <summary>A file will be written for this part.</summary>
+    public bool WillWrite => FileName != null;
 
-	/// <summary>The profile the file draws.</summary>
-	public PlateProfile? DrawnProfile => Profile ?? Plate.Profile;
+    /// <summary>The profile the file draws.</summary>
+    public PlateProfile? DrawnProfile => Profile ?? Plate.Profile;
 
-	/// <summary>The line a skipped part gets in the report; null when the part is written.</summary>
-	public string? SkippedText =>
-		WillWrite ? null : SkipReason ?? $"{DxfExporter.SkippedPrefix}: {Plate.NotAPlateReason}";
+    /// <summary>The line a skipped part gets in the report; null when the part is written.</summary>
+    public string? SkippedText =>
+        WillWrite ? null : SkipReason ?? $"{DxfExporter.SkippedPrefix}: {Plate.NotAPlateReason}";
 }
 
 /// <summary>What <see cref="DxfExporter.Write"/> produced: the files, the skipped parts and, by full path, the export face each file was drawn from.</summary>
 public sealed record DxfExportReport(
-	IReadOnlyList<(string File, ExportPart Part)> Written,
-	IReadOnlyList<(ExportPart Part, string Reason)> Skipped,
-	IReadOnlyDictionary<string, int>? ExportFaces);
+    IReadOnlyList<(string File, ExportPart Part)> Written,
+    IReadOnlyList<(ExportPart Part, string Reason)> Skipped,
+    IReadOnlyDictionary<string, int>? ExportFaces);
