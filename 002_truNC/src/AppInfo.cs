@@ -1,6 +1,6 @@
 /*
- * The program's version, read from the assembly, for the title bar, the About window and the
- * header of every exported file.
+ * The program's version, read from the assembly: shown in MainWindow's status bar and the About
+ * window, and written into the DXF, BTL and BTLx files.
  */
 using System.Reflection;
 

@@ -30,11 +30,6 @@ namespace truNC
 
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // The sliders are set one by one in the constructor, before all of them exist.
-            if (RedSlider == null || GreenSlider == null || BlueSlider == null || HexText == null)
-            {
-                return;
-            }
             Chosen = Color.FromRgb((byte)RedSlider.Value, (byte)GreenSlider.Value, (byte)BlueSlider.Value);
             Show(Chosen);
         }

@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * The edge curves of a solid, each already trimmed to its edge: PointAt(0) is the edge's start
  * and PointAt(1) its end, evenly in length (a line) or angle (an ellipse or circle). An Ellipse
  * runs from StartParameter through SweepParameter radians about its Normal, so a quarter circle

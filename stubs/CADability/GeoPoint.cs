@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * Points and vectors in model space, with the few operations the callers use: a point minus a
  * point is a vector, a vector has a length and a cross product (^).
  */

@@ -2,14 +2,13 @@
  * A small working replacement for CADability's STEP import, written from truNC's calls and the
  * public ISO 10303-21 / AP203 / AP214 standard. Read parses the file, then builds one solid per
  * MANIFOLD_SOLID_BREP of each product, in millimetres whatever unit the file declares (an inch
- * file is scaled by 25.4). With HierarchyToBlocks each product becomes a Block named by its
- * PRODUCT's name, holding its own solids and then one object per NEXT_ASSEMBLY_USAGE_OCCURRENCE in
- * entity-id order: a part is a Block holding its solid, an assembly of one part a Block holding
- * that Block. Every occurrence gets its own solid, placed in the root's coordinates, with
- * that placement kept in its UserData under "STEP.Location". Planes and cylinders are read
- * exactly, lines, circles and ellipses too; a B-spline edge is followed through sampled points.
- * What cannot be read is noted in Problems by entity id and skipped; text that is not Part 21
- * gives Problems[0] starting "SyntaxError".
+ * file is scaled by 25.4). Each product becomes a Block named by its PRODUCT's name, holding its
+ * own solids and then one object per NEXT_ASSEMBLY_USAGE_OCCURRENCE in entity-id order: a part is
+ * a Block holding its solid, an assembly of one part a Block holding that Block. Every occurrence
+ * gets its own solid, placed in the root's coordinates, with that placement kept in its UserData
+ * under "STEP.Location". Planes and cylinders are read exactly, lines, circles and ellipses too; a
+ * B-spline edge is followed through sampled points. What cannot be read is noted in Problems by
+ * entity id and skipped; text that is not Part 21 gives Problems[0] starting "SyntaxError".
  */
 using CADability.GeoObject;
 
@@ -18,7 +17,7 @@ namespace CADability
     /// <summary>Reads a STEP file into solids and blocks.</summary>
     public class ImportStep
     {
-        /// <summary>Keep the assembly structure as Blocks; otherwise every solid comes at the top level.</summary>
+        /// <summary>Keep the assembly structure as Blocks, as truNC asks; this replacement always does.</summary>
         public bool HierarchyToBlocks { get; set; }
 
         /// <summary>What could not be read, by entity id; 0 for the file as a whole.</summary>
@@ -34,16 +33,9 @@ namespace CADability
                 Problems[0] = "SyntaxError: " + e.Message;
                 return list;
             }
-            foreach (var o in new StepModel(data, Problems).Objects())
-            {
-                if (HierarchyToBlocks) list.Add(o);
-                else list.AddRange(Flat(o));
-            }
+            list.AddRange(new StepModel(data, Problems).Objects());
             return list;
         }
-
-        private static IEnumerable<IGeoObject> Flat(IGeoObject o) =>
-            o is Block b ? Enumerable.Range(0, b.Count).SelectMany(i => Flat(b.Item(i))) : new[] { o };
     }
 }
 
@@ -82,15 +74,8 @@ namespace CADability.GeoObject
         {
             var used = occurrencesIn.SelectMany(g => g).Select(n => (n.Parameters[4] as StepRef?)?.Id).ToHashSet();
             var result = new List<IGeoObject>();
-            var definitions = data.Values.Where(IsProductDefinition).OrderBy(e => e.Id).ToList();
-            foreach (var pd in definitions.Where(pd => !used.Contains(pd.Id)))
+            foreach (var pd in data.Values.Where(IsProductDefinition).OrderBy(e => e.Id).Where(pd => !used.Contains(pd.Id)))
                 if (Build(pd, ModOp.Identity, 0) is { } o) result.Add(o);
-            if (definitions.Count == 0)
-            {
-                // No product structure: every solid by its own name.
-                foreach (var rep in data.Values.Where(e => e.Type?.EndsWith("REPRESENTATION") == true).OrderBy(e => e.Id))
-                    result.AddRange(SolidsIn(rep, null));
-            }
             return result;
         }
 
@@ -171,15 +156,15 @@ namespace CADability.GeoObject
             return solidsOf[pd.Id] = solids;
         }
 
-        private IEnumerable<Solid> SolidsIn(StepInstance rep, string name, HashSet<int> done = null)
+        private IEnumerable<Solid> SolidsIn(StepInstance rep, string name, HashSet<int> done)
         {
             if (rep.Parameters.Count < 3 || rep.Parameters[1] is not List<object> items) yield break;
             double scale = Scale(rep);
             foreach (var item in items.Select(Get))
             {
                 if (item == null || (item.Type != "MANIFOLD_SOLID_BREP" && item.Type != "BREP_WITH_VOIDS")) continue;
-                if (done != null && !done.Add(item.Id)) continue;
-                if (BuildSolid(item, scale, name ?? item.Parameters[0] as string ?? "") is { } solid) yield return solid;
+                if (!done.Add(item.Id)) continue;
+                if (BuildSolid(item, scale, name) is { } solid) yield return solid;
             }
         }
 

@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * A modification of model space: a 3x3 linear part and a translation, used for placements. A
  * point p becomes M·p + t, a vector v becomes M·v. Also the axis-aligned BoundingCube, the 2D
  * GeoPoint2D and UserData, the named values an object carries (such as "STEP.Location").

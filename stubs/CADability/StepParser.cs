@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * Reads the exchange structure of a STEP file (ISO 10303-21): the DATA section's instances, each
  * #id = TYPE(parameters); or, for a complex instance, #id = (TYPE_A(...) TYPE_B(...));. A
  * parameter is a string ('it''s' reads as it's), a number, an enumeration (.T.), a reference

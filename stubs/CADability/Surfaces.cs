@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * The surfaces a face can lie on. A PlaneSurface's Normal points out of the solid; a
  * CylindricalSurface's Location lies on its axis. Each surface also gives the 2D coordinates a
  * face on it is triangulated in, and which way is out of the solid at a point. The other kinds

@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * Solids as a STEP file describes them: shells of faces, each face bounded by loops of edges that
  * neighbouring faces share, each edge running between two vertices along its curve. Blocks group
  * objects into assemblies. A face triangulates itself: every edge is cut into points from its own

@@ -1,4 +1,5 @@
 /*
+ * Part of the small replacement for the CADability library, written for truNC.
  * The DXF group codes of extended entity data, as the DXF reference numbers them: 1000 for a
  * string, 1010 for a point's X, 1070 for a 16-bit integer and so on.
  */

@@ -1,3 +1,7 @@
+/*
+ * Extended entity data of 001_CADabilityDXF written to JSON and read back: each value with its
+ * group code and type, and values that do not fit their code.
+ */
 using CADability;
 using CADability.DXF;
 using Xunit;

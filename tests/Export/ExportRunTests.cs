@@ -1,4 +1,9 @@
+/*
+ * The Export dialog and its run over the test assembly and the I member: default and forced
+ * formats, the message, skipped rows, blank folders, the BTL button and existing files.
+ */
 using truNC.Export;
+using truNC.Export.Dxf;
 using truNC.Model;
 using truNC.ViewModels;
 using truNC.Tests.Helpers;
@@ -9,10 +14,11 @@ namespace truNC.Tests.Export;
 /// <summary>The Export dialog's run as MainWindow's ExportDialog_Click drives it, over the test assembly and the I member.</summary>
 public class ExportRunTests
 {
-	static (MainViewModel Vm, CadModel Model) Open()
+	static (MainViewModel Vm, CadModel Model) Open(bool board = false)
 	{
 		var asm = ModelReaders.Read(StepFiles.Assembly);
-		var model = new CadModel(asm.Path, [asm.Roots[0], ModelReaders.Read(StepFiles.Member).Roots[0]], 0,
+		var roots = new[] { StepFiles.Member }.Concat(board ? [StepFiles.Board] : []).Select(f => ModelReaders.Read(f).Roots[0]);
+		var model = new CadModel(asm.Path, [asm.Roots[0], .. roots], 0,
 			asm.LengthUnit, asm.Materials, asm.Descriptions);
 		var vm = new MainViewModel();
 		vm.Load(model);
@@ -33,12 +39,14 @@ public class ExportRunTests
 	[Fact]
 	public void One_run_writes_every_format_and_reports_it_in_one_message()
 	{
-		var (vm, model) = Open();
+		var (vm, model) = Open(board: true);
 		var folders = Folders();
 		var dialog = new ExportDialogModel(vm, ExportOptions.Default, folders);
 
-		Assert.Equal([("PLATE", ExportFormat.Dxf), ("BEAM", ExportFormat.Btl), ("IPE200", ExportFormat.Nc1)],
+		// The plain board is a flat box that DXF takes too: BTL comes first.
+		Assert.Equal([("PLATE", ExportFormat.Dxf), ("BEAM", ExportFormat.Btl), ("IPE200", ExportFormat.Nc1), ("BOARD", ExportFormat.Btl)],
 			dialog.Rows.Select(r => (r.Name, r.Format)));
+		Assert.True(DxfExporter.Plan([dialog.Rows[3].Part], model, ExportOptions.Default)[0].WillWrite);
 		Assert.All(dialog.Rows, r => Assert.False(r.IsForced));
 		var (run, message) = Export(dialog, model);
 
@@ -47,7 +55,7 @@ public class ExportRunTests
 		Assert.All(run.Written, f => Assert.True(File.Exists(f)));
 		Assert.Contains($"DXF: 1 file written to {folders.Dxf}:\n  PLATE.dxf   (quantity 3)", message);
 		Assert.Contains($".nc1: 1 file written to {folders.Nc1}:\n  IPE200.nc1   (quantity 1)", message);
-		Assert.Contains($"BTL: {Path.Combine(folders.Btl, "assembly.btl")} written (folder created): 1 part, 1 piece:\n  BEAM   (quantity 1)", message);
+		Assert.Contains($"BTL: {Path.Combine(folders.Btl, "assembly.btl")} written (folder created): 2 parts, 2 pieces:\n  BEAM   (quantity 1)\n  BOARD   (quantity 1)", message);
 		Assert.DoesNotContain("Not exported", message);
 	}
 

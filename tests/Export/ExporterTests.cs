@@ -1,3 +1,7 @@
+/*
+ * The quick exports of single test parts, read back from the files: the plate to DXF, the I member
+ * to .nc1, the beam to BTL 10.6 and BTLx.
+ */
 using truNC.Export;
 using truNC.Export.Btl;
 using truNC.Export.Dxf;

@@ -3,7 +3,7 @@
  * through-holes, a timber beam with a round drilling (and the same beam placed at negative x and
  * sloped), an I-section member with root fillets and two holes, an assembly of two plate copies
  * (the second turned about Z and hidden), the beam and a sub-assembly holding one plate turned
- * about X and hidden, the plate in inches, and a text file that is not STEP.
+ * about X and hidden, a plain board, the plate in inches, and a text file that is not STEP.
  * Solids are prisms of a 2D profile, with holes along the prism and holes across it between two
  * of its side faces.
  */
@@ -22,6 +22,7 @@ public static class StepFiles
 	public static string Beam => Path.Combine(Folder, "beam.stp");
 	public static string Rafter => Path.Combine(Folder, "rafter.stp");
 	public static string Member => Path.Combine(Folder, "member.step");
+	public static string Board => Path.Combine(Folder, "board.stp");
 	public static string Assembly => Path.Combine(Folder, "assembly.stp");
 	public static string InchPlate => Path.Combine(Folder, "plate-inch.stp");
 	public static string Broken => Path.Combine(Folder, "broken.stp");
@@ -42,6 +43,7 @@ public static class StepFiles
 		// The beam at x = -500, sloped 30° up along its length.
 		Save("rafter.stp", w => w.Part("RAFTER", "", w => BeamSolid(w, new Vec3(-500, 0, 0), new Vec3(Math.Sqrt(3) / 2, 0, 0.5))));
 		Save("member.step", w => w.Part("IPE200", "", MemberSolid));
+		Save("board.stp", w => w.Part("BOARD", "", w => w.Prism("BOARD", Rectangle(1000, 200), new Vec3(0, 0, 0), X, Y, 20, [], [], seamHoles: false)));
 		Save("assembly.stp", w =>
 		{
 			var plate = w.Part("PLATE", "Base plate", PlateSolid);

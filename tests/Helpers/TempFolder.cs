@@ -1,3 +1,6 @@
+/*
+ * Empty folders for the files a test writes.
+ */
 namespace truNC.Tests.Helpers;
 
 /// <summary>A new empty folder under the temporary folder.</summary>

@@ -1,3 +1,7 @@
+/*
+ * The model's rules: congruence, flat faces, hidden subtrees, readers, placements, orienting
+ * to a face, and the Inventor reader where Apprentice cannot run.
+ */
 using truNC.Inventor;
 using truNC.Model;
 using truNC.Tests.Helpers;

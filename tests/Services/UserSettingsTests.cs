@@ -1,3 +1,6 @@
+/*
+ * The user settings saved and loaded again, a corrupt file, and unknown values put right.
+ */
 using truNC.Services;
 using truNC.Tests.Helpers;
 using Xunit;

@@ -1,3 +1,7 @@
+/*
+ * Opening the STEP test files: the assembly tree with its hidden routes, turned copies, materials
+ * and descriptions, the recognized part kinds, arcs and the closed mesh, inch files and a broken file.
+ */
 using truNC.Export.Btl;
 using truNC.Export.Dxf;
 using truNC.Export.Nc1;

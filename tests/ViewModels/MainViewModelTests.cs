@@ -1,3 +1,7 @@
+/*
+ * The assembly tree as MainWindow drives it: ticks, hiding, Hide Duplicates, isolation, renaming
+ * and export faces.
+ */
 using System.ComponentModel;
 using truNC.Export;
 using truNC.Model;

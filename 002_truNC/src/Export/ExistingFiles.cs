@@ -27,6 +27,8 @@ public static class ExistingFiles
         var existing = targets.Where(t => !string.IsNullOrWhiteSpace(t.Folder) && File.Exists(t.FullPath)).ToList();
         var toRename = new List<ExportTarget>();
         ExistingAnswer? forAll = null;
+        // Each file is asked about with the number still to come; an answer "for all" is given to
+        // the rest without asking.
         for (int i = 0; i < existing.Count; i++)
         {
             var answer = forAll ?? prompt.Ask(existing[i], existing.Count - i - 1);
@@ -44,11 +46,14 @@ public static class ExistingFiles
         {
             var names = prompt.Rename(rows);
             if (names == null) return null;
+            // Names are settled in list order, each against those settled before it: when two rows
+            // are given one name, the first keeps it and the second is asked again as taken. Only
+            // the rows with a problem come back, with the name given and why it cannot be used.
             var again = new List<RenameRow>();
             for (int i = 0; i < rows.Count; i++)
             {
                 var target = rows[i].File;
-                var name = WithExtension(i < names.Count ? names[i]?.Trim() ?? "" : "", target);
+                var name = WithExtension(names[i]?.Trim() ?? "", target);
                 var problem = Problem(target, name, used);
                 if (problem == null)
                 {

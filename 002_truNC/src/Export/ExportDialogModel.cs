@@ -25,6 +25,8 @@ public sealed class ExportRow : INotifyPropertyChanged
     {
         Part = part;
         _normal = normal;
+        // BTL is tried first: a plain rectangular beam is also a flat box that DXF would take, and
+        // belongs in the BTL. A part no format takes starts at Skip.
         DefaultFormat = new[] { ExportFormat.Btl, ExportFormat.Nc1, ExportFormat.Dxf }
             .Where(normal.Contains).DefaultIfEmpty(ExportFormat.Skip).First();
         _format = DefaultFormat;
@@ -57,7 +59,10 @@ public sealed class ExportRow : INotifyPropertyChanged
     /// <summary>Some format writes the part without forcing.</summary>
     public bool CanExportNormally => DefaultFormat != ExportFormat.Skip;
 
-    /// <summary>The part is set to a format that writes it only when forced.</summary>
+    /// <summary>
+    /// The part is set to a format that writes it only when forced, such as the plate set to BTL:
+    /// ExportRun hands it to that exporter's forced set, and the report marks it.
+    /// </summary>
     public bool IsForced => Format != ExportFormat.Skip && !_normal.Contains(Format);
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -108,6 +113,8 @@ public sealed class ExportDialogModel
     public static (IReadOnlyList<ExportPart> ToBtl, IReadOnlyList<ExportRow> LeftOut) QuickBtl(MainViewModel vm, ExportOptions options)
     {
         var rows = RowsFor(vm, options);
+        // A part no format takes goes to the BTL too, so that the BTL's own report says why it
+        // was not written.
         bool toBtl(ExportRow r) => r.DefaultFormat is ExportFormat.Btl or ExportFormat.Skip;
         return (rows.Where(toBtl).Select(r => r.Part).ToList(), rows.Where(r => !toBtl(r)).ToList());
     }
@@ -124,6 +131,8 @@ public sealed class ExportDialogModel
         var formats = new HashSet<ExportFormat>();
         if (DxfExporter.Plan([part], model, options)[0].WillWrite) formats.Add(ExportFormat.Dxf);
         if (Nc1Exporter.Plan([part], options, model)[0].WillWrite) formats.Add(ExportFormat.Nc1);
+        // The BTL plans a part whose copies differ in size as several items; it takes the part only
+        // when every item writes.
         if (BtlExporter.Plan([part], options) is { Count: > 0 } btl && btl.All(b => b.WillWrite)) formats.Add(ExportFormat.Btl);
         return formats;
     }

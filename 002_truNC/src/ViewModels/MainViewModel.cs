@@ -71,6 +71,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         set
         {
             _allowHiddenExport = value;
+            // Nothing new to tick: SetTicks still applies its hidden rule, so turning this off
+            // unticks every hidden part that was ticked while it was on.
             if (!value) SetTicks([]);
         }
     }
@@ -123,6 +125,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     void Hide(IEnumerable<TreeNodeViewModel> nodes)
     {
+        // Hiding an assembly hides everything below it, and each hidden part loses its tick; a
+        // later Unhide leaves the tick off, for the user to give back.
         var subtree = nodes.SelectMany(n => n.SelfAndDescendants()).ToList();
         foreach (var n in subtree) n.IsHidden = true;
         SetTicks(subtree.Select(n => (n, false)));
@@ -140,8 +144,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Ticks the node's subtree alone; false when nothing changed.</summary>
     public bool Isolate(TreeNodeViewModel node)
     {
-        if (node == null || IsIsolated || !_all.Contains(node)) return false;
+        if (IsIsolated) return false;
         ChangingIsolation = true;
+        // Only the parts' ticks are kept: Unisolate hands them back to SetTicks, which works the
+        // assemblies out from them again, mixed ones included.
         _beforeIsolate = _all.Where(Leaf).Select(n => (n, n.Tick == true)).ToList();
         var inside = node.SelfAndDescendants().ToHashSet();
         SetTicks(_all.Select(n => (n, inside.Contains(n))));
@@ -171,6 +177,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var name = newName?.Trim();
         if (string.IsNullOrEmpty(name) || name == node.Name) return false;
         node.Name = name;
+        // Relisted, since the new name may sort elsewhere and join or leave a group of duplicates.
         Relist();
         return true;
     }
@@ -213,11 +220,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
             n.Tick = tick;
             changed.Add(n);
         }
+        // Only parts hold a tick of their own; a tick given to an assembly arrives here as ticks for
+        // its parts. A hidden part takes no tick unless hidden parts may be exported.
         foreach (var (n, tick) in ticks.Where(t => Leaf(t.Node)))
             Store(n, tick && !(n.IsHidden && !AllowHiddenExport));
+        // Hidden parts outside the given ticks are checked too, for the call that turns
+        // AllowHiddenExport off.
         foreach (var n in _all.Where(Leaf).Where(n => n.IsHidden && n.Tick == true && !AllowHiddenExport))
             Store(n, false);
-        // Children come after their parent in file order, so going backwards settles them first.
+        // Children come after their parent in file order, so going backwards settles them first:
+        // an assembly is ticked when all its children are, unticked when none is, else null.
         for (int i = _all.Count - 1; i >= 0; i--)
         {
             var a = _all[i];
@@ -236,6 +248,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// </summary>
     void Relist()
     {
+        // The duplicates map is rebuilt on every relisting, since hiding, unhiding or renaming a part
+        // changes its groups (Find leaves hidden parts out and matches by the shown name). The first
+        // copy of a group in file order is listed and every other copy maps to it: three posts give
+        // one POST row, with the other two as its Copies.
         _shownFor.Clear();
         foreach (var n in _all) n.Copies.Clear();
         if (HideDuplicates)
@@ -254,6 +270,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var listed = nodes.Where(Listed);
         if (SortTree) listed = listed.OrderBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase);
         var wanted = listed.ToList();
+        // An unchanged list is left alone, so the tree keeps its rows as they are.
         if (wanted.SequenceEqual(list)) return;
         list.Clear();
         foreach (var n in wanted) list.Add(n);

@@ -46,6 +46,8 @@ public sealed class TreeNodeViewModel : INotifyPropertyChanged
     public bool? IsChecked
     {
         get => Tick;
+        // The box's value is a request: the view model may refuse it (a hidden part), and raises
+        // IsChecked either way, so the box shows the stored tick.
         set => _owner.Check(this, value);
     }
 
