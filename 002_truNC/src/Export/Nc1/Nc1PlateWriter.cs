@@ -41,18 +41,7 @@ public static class Nc1PlateWriter
 		void Field(string s) => Line("  " + s);
 		void Num(double v) => Field(F(v));
 
-		Line("ST");
-		Field("-");
-		Field(info.Drawing);
-		Field("-");
-		Field(info.Piece);
-		Field(info.SteelQuality);
-		Field(info.Quantity.ToString(CultureInfo.InvariantCulture));
-		// codeBeforeName swaps the order of the profile code "B" and the profile name; exactly one
-		// of these two lines writes the code.
-		if (codeBeforeName) Field(ProfileCode);
-		Field(info.Profile);
-		if (!codeBeforeName) Field(ProfileCode);
+		Identification(Line, info, ProfileCode, codeBeforeName);
 		Num(profile.Width);
 		Num(profile.Height);
 		Num(thickness);
@@ -206,6 +195,27 @@ public static class Nc1PlateWriter
 	}
 
 	/// <summary>mm to two decimals (0.00, never -0.00).</summary>
+	/// <summary>
+	/// The "ST" line and the header's first fields, the same for every NC1: order, drawing, phase,
+	/// piece, steel quality, quantity, then the profile name and its code.
+	/// </summary>
+	internal static void Identification(Action<string> line, Nc1PartInfo info, string profileCode, bool codeBeforeName)
+	{
+		void Field(string s) => line("  " + s);
+		line("ST");
+		Field("-");
+		Field(info.Drawing);
+		Field("-");
+		Field(info.Piece);
+		Field(info.SteelQuality);
+		Field(info.Quantity.ToString(CultureInfo.InvariantCulture));
+		// codeBeforeName swaps the order of the profile code ("B" for a plate) and the profile
+		// name; exactly one of these two lines writes the code.
+		if (codeBeforeName) Field(profileCode);
+		Field(info.Profile);
+		if (!codeBeforeName) Field(profileCode);
+	}
+
 	internal static string F(double v)
 		=> (Math.Abs(v) < 0.005 ? 0 : v).ToString("0.00", CultureInfo.InvariantCulture);
 }

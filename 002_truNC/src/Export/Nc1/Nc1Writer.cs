@@ -27,16 +27,7 @@ public static class Nc1Writer
 		void Field(string s) => Line("  " + s);
 		void Num(double v) => Field(Nc1PlateWriter.F(v));
 
-		Line("ST");
-		Field("-");
-		Field(info.Drawing);
-		Field("-");
-		Field(info.Piece);
-		Field(info.SteelQuality);
-		Field(info.Quantity.ToString(CultureInfo.InvariantCulture));
-		if (codeBeforeName) Field(ProfileCode);
-		Field(info.Profile);
-		if (!codeBeforeName) Field(ProfileCode);
+		Nc1PlateWriter.Identification(Line, info, ProfileCode, codeBeforeName);
 		Num(member.Length);
 		Num(member.Height);
 		Num(member.FlangeWidth);
