@@ -264,21 +264,18 @@ namespace CADability.GeoObject
             static bool Same(PolygonPoint a, PolygonPoint b) => a.X == b.X && a.Y == b.Y;
 
             var result = new List<int>();
-            var outer = Polygon(loops[outline]);
-            if (outer.Count < 3) return result;
-            var polygon = new Polygon(outer);
-            for (int i = 0; i < loops.Count; i++)
-            {
-                var hole = i == outline ? null : Polygon(loops[i]);
-                if (hole is { Count: >= 3 }) polygon.AddHole(new Polygon(hole));
-            }
+            var rings = loops.Select(Polygon).ToList();
+            if (rings[outline].Count < 3) return result;
+            var polygon = new Polygon(rings[outline]);
+            for (int i = 0; i < rings.Count; i++)
+                if (i != outline && rings[i].Count >= 3) polygon.AddHole(new Polygon(rings[i]));
             try { P2T.Triangulate(polygon); }
             catch (Exception)
             {
                 // The sweep gave up on a point it finds on an edge. The face is not dropped: its
                 // points are triangulated without the edges as constraints, and the triangles whose
                 // middle lies inside the outline and in no hole are kept.
-                var rings = loops.Select(Polygon).Where(r => r.Count >= 3).ToList();
+                rings = rings.Where(r => r.Count >= 3).ToList();
                 var set = new PointSet(rings.SelectMany(r => r).Select(p => new TriangulationPoint(p.X, p.Y, p.Index)).ToList());
                 P2T.Triangulate(set);
                 foreach (var t in set.Triangles)
