@@ -33,6 +33,10 @@ public class ModelTests
 		Assert.False(Congruence.SameShape(a, Part(101, [10, 20], square)));        // volume
 		Assert.False(Congruence.SameShape(a, Part(100, [10, 20.1], square)));       // face areas
 		Assert.False(Congruence.SameShape(a, Part(100, [10, 20], kite)));           // distances
+
+		Vec3[] corner = [O, new(10, 0, 0), new(0, 20, 0), new(0, 0, 30), new(10, 20, 30)];
+		Assert.False(Congruence.SameShape(Part(100, [10, 20], corner),
+			Part(100, [10, 20], corner.Select(p => new Vec3(-p.X, p.Y, p.Z)).ToArray())));   // mirror image
 	}
 
 	[Fact]

@@ -1,7 +1,8 @@
 /*
  * Decides whether two parts have the same shape through a chain of cheap rejections: face and
  * vertex counts, then volume, then sorted face areas, then the sorted pairwise distances between
- * characteristic points. ShapePoints builds those points and Distances sorts their distances.
+ * characteristic points, then their handedness. ShapePoints builds those points, Distances sorts
+ * their distances and Handedness tells a part from its mirror image.
  * Close and the two tolerances set how near counts as equal.
  */
 namespace truNC.Model;
@@ -14,12 +15,13 @@ namespace truNC.Model;
 /// The test is deliberately cheap and deliberately asymmetric: it may wrongly
 /// say NO, and then the part is simply handled again - correct, just slower -
 /// but it must never say YES when the shapes differ. So it is equal face and
-/// vertex counts, equal volume, sorted face areas and the whole distance
-/// pattern between extremities, and no more.
+/// vertex counts, equal volume, sorted face areas, the whole distance
+/// pattern between extremities and its handedness, and no more.
 ///
 /// The extremities are the vertices, except that vertices lying on a seam
 /// circle are replaced by the circle's centre. The sorted pairwise distances
-/// are a rotation-invariant description of the configuration, and stay
+/// are a rotation-invariant description of the configuration (a mirror
+/// image has the same ones, hence the handedness), and stay
 /// entirely in units that are already comparable (mm, mm², mm³).
 /// Topology is never read.
 /// </summary>
@@ -61,7 +63,29 @@ public static class Congruence
 			if (Math.Abs(dx[i] - dy[i]) > LengthTol)
 				return false;
 
+		// Distances are the same for a part and its mirror image, so the handedness of the points
+		// is compared too: a mirror image has the opposite value.
+		if (Math.Abs(Handedness(px) - Handedness(py)) > HandednessTol)
+			return false;
+
 		return true;
+	}
+
+	/// <summary>
+	/// A measure in mm of the points' handedness that moving and turning keep and mirroring
+	/// negates: the mean over the points a, taken from their centroid, of (Ca ^ CCa)·a, where
+	/// Cx = mean a(a·x), divided by the fourth power of the mean |a|². A part with a mirror plane
+	/// or a centre of symmetry gives 0; a 100 x 50 x 20 box with one corner moved 10 mm along its
+	/// length gives 0.008.
+	/// </summary>
+	static double Handedness(List<Vec3> points)
+	{
+		var zero = new Vec3(0, 0, 0);
+		var centre = (1.0 / points.Count) * points.Aggregate(zero, (s, p) => s + p);
+		var a = points.Select(p => p - centre).ToList();
+		Vec3 C(Vec3 x) => (1.0 / a.Count) * a.Aggregate(zero, (s, p) => s + Vec3.Dot(p, x) * p);
+		var size = a.Average(p => Vec3.Dot(p, p));
+		return size == 0 ? 0 : a.Average(p => Vec3.Dot(C(p) ^ C(C(p)), p)) / Math.Pow(size, 4);
 	}
 
 	static List<Vec3> ShapePoints(Brep brep)
@@ -90,6 +114,7 @@ public static class Congruence
 
 	const double RelTol = 1e-4;
 	const double LengthTol = 0.01; // mm = 10 µm
+	const double HandednessTol = 0.001; // mm; points a copy has moved by up to LengthTol move it by less
 	/// <summary>
 	/// For example, volumes 1000 and 1000.05 differ by 0.05, which is within 1000 × 1e-4 = 0.1, so
 	/// they count as close.

@@ -145,7 +145,7 @@ public static class BtlxWriter
         // ReferencePlaneID is the third key field; int.Parse throws if it is not a number.
         var head = new object[]
         {
-            new XAttribute("Name", pr.Comment),
+            new XAttribute("Name", Text(pr.Comment)),
             new XAttribute("Process", "yes"),
             new XAttribute("Priority", 0),
             new XAttribute("ProcessID", id),
