@@ -114,7 +114,7 @@ public static class Congruence
 
 	const double RelTol = 1e-4;
 	const double LengthTol = 0.01; // mm = 10 µm
-	const double HandednessTol = 0.001; // mm; points a copy has moved by up to LengthTol move it by less
+	const double HandednessTol = 0.001; // mm; a copy's rounding, up to LengthTol a point, changes Handedness far less
 	/// <summary>
 	/// For example, volumes 1000 and 1000.05 differ by 0.05, which is within 1000 × 1e-4 = 0.1, so
 	/// they count as close.
