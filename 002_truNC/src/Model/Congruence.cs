@@ -84,8 +84,9 @@ public static class Congruence
 		var centre = (1.0 / points.Count) * points.Aggregate(zero, (s, p) => s + p);
 		var a = points.Select(p => p - centre).ToList();
 		Vec3 C(Vec3 x) => (1.0 / a.Count) * a.Aggregate(zero, (s, p) => s + Vec3.Dot(p, x) * p);
+		var ca = a.Select(C).ToList();
 		var size = a.Average(p => Vec3.Dot(p, p));
-		return size == 0 ? 0 : a.Average(p => Vec3.Dot(C(p) ^ C(C(p)), p)) / Math.Pow(size, 4);
+		return size == 0 ? 0 : a.Select((p, i) => Vec3.Dot(ca[i] ^ C(ca[i]), p)).Average() / Math.Pow(size, 4);
 	}
 
 	static List<Vec3> ShapePoints(Brep brep)
