@@ -54,14 +54,7 @@ public static class Nc1PlateWriter
 		// This is the only header value written to three decimals; 2 × (Height + thickness) /
 		// 1000, so Height 200 and thickness 10 give "0.420".
 		Field((2 * (profile.Height + thickness) / 1000).ToString("0.000", CultureInfo.InvariantCulture));
-		Num(0);
-		Num(0);
-		Num(0);
-		Num(0);
-		Field(info.Piece);
-		Field("");
-		Field("");
-		Field("");
+		Ending(Line, info);
 
 		// Outer contour, then one BO per circular hole.
 		Line("AK");
@@ -194,7 +187,6 @@ public static class Nc1PlateWriter
 		return pts;
 	}
 
-	/// <summary>mm to two decimals (0.00, never -0.00).</summary>
 	/// <summary>
 	/// The "ST" line and the header's first fields, the same for every NC1: order, drawing, phase,
 	/// piece, steel quality, quantity, then the profile name and its code.
@@ -216,6 +208,24 @@ public static class Nc1PlateWriter
 		if (!codeBeforeName) Field(profileCode);
 	}
 
+	/// <summary>
+	/// The header's last fields, the same for every NC1: both ends square cut, then the piece as
+	/// the first text and three blank ones.
+	/// </summary>
+	internal static void Ending(Action<string> line, Nc1PartInfo info)
+	{
+		void Field(string s) => line("  " + s);
+		Field(F(0));
+		Field(F(0));
+		Field(F(0));
+		Field(F(0));
+		Field(info.Piece);
+		Field("");
+		Field("");
+		Field("");
+	}
+
+	/// <summary>mm to two decimals (0.00, never -0.00).</summary>
 	internal static string F(double v)
 		=> (Math.Abs(v) < 0.005 ? 0 : v).ToString("0.00", CultureInfo.InvariantCulture);
 }

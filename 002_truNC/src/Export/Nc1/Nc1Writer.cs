@@ -37,15 +37,7 @@ public static class Nc1Writer
 		Num(info.WeightPerMetre);
 		// The surface per metre is the section's perimeter in metres: 0.776 for 776 mm.
 		Field((member.SectionPerimeter / 1000).ToString("0.000", CultureInfo.InvariantCulture));
-		// Both ends are square cut.
-		Num(0);
-		Num(0);
-		Num(0);
-		Num(0);
-		Field(info.Piece);
-		Field("");
-		Field("");
-		Field("");
+		Nc1PlateWriter.Ending(Line, info);
 
 		if (member.Holes.Count > 0)
 		{
