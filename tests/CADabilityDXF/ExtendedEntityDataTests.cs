@@ -1,5 +1,5 @@
 /*
- * Extended entity data of 001_CADabilityDXF written to JSON and read back: each value with its
+ * Extended entity data of CADabilityDXF written to JSON and read back: each value with its
  * group code and type, and values that do not fit their code.
  */
 using CADability;
