@@ -99,7 +99,7 @@ public static class BtlEndCuts
     {
         // The first side whose angles are in range and whose second angle is square wins;
         // otherwise the first side whose angles are in range at all.
-        BtlProcess? last = null;
+        BtlProcess? first = null;
         foreach (var side in Sides(m.Height, m.Width))
         {
             var n = p.Outward.X;
@@ -117,10 +117,10 @@ public static class BtlEndCuts
                     new[] { ("P01", position), ("P02", 0.0), ("P03", 0.0), ("P06", angles.Value.Angle1), ("P07", angles.Value.Angle2) },
                     "Cut");
                 if (Math.Abs(angles.Value.Angle2 - 90.0) < 1e-6) return process; // square on this side: preferred
-                last ??= process;
+                first ??= process;
             }
         }
-        return last;
+        return first;
     }
 
     private static BtlProcess? DoubleCut(Plane p1, Plane p2, bool start, TimberMember m)
@@ -134,11 +134,10 @@ public static class BtlEndCuts
             // null when the three planes have no single common point.
             var point = Solve(side.Normal, Vec3.Dot(side.Normal, side.EdgeStart), p1.Outward, Vec3.Dot(p1.Outward, p1.Point), p2.Outward, Vec3.Dot(p2.Outward, p2.Point));
             if (point is null) continue;
-            const double host = 0.01;
             // Distance of that point across the side from its reference edge; it must lie within
-            // the width, allowing 0.01 below zero and Tol above.
+            // the width, allowing Tol either side.
             var position = Vec3.Dot(point.Value - side.EdgeStart, side.Across);
-            if (position < -host || position > side.Width + Tol) continue;
+            if (position < -Tol || position > side.Width + Tol) continue;
             var a1 = Angles(p1, side, start);
             var a2 = Angles(p2, side, start);
             if (a1 is null || a2 is null) continue;

@@ -86,16 +86,16 @@ public static class BtlExporter
             .Select(c => (node: c, box: BoxOf(c.Geometry!))).ToList();
         while (boxes.Count > 0)
         {
-            var (length, width, height, frame) = boxes[0].box;
+            var (length, height, width, frame) = boxes[0].box;
             // Each pass takes the first remaining box as reference and gathers every box within
             // Tol of it in all three sizes. Example: copies of 2000×100×50, 2000.005×100×50 and
             // 1500×100×50 give two blanks, with quantities 2 and 1.
-            var group = boxes.Where(b => Math.Abs(b.box.length - length) <= Tol && Math.Abs(b.box.width - width) <= Tol &&
-                Math.Abs(b.box.height - height) <= Tol).ToList();
+            var group = boxes.Where(b => Math.Abs(b.box.length - length) <= Tol && Math.Abs(b.box.height - height) <= Tol &&
+                Math.Abs(b.box.width - width) <= Tol).ToList();
             // The reference is always in its own group, so each pass removes at least one entry
             // and the loop ends.
             boxes.RemoveAll(group.Contains);
-            var member = new TimberMember(length, width, height, frame.X, frame.Y,
+            var member = new TimberMember(length, height, width, frame.X, frame.Y,
                 frame.Z, Array.Empty<BrepFace>(), Array.Empty<BrepFace>());
             // The item carries no processes, and its frame list holds each copy's own box frame in
             // the same order as Copies.
@@ -108,7 +108,7 @@ public static class BtlExporter
     /// The smallest box around the geometry, from its mesh and its vertices, tried along each pair of perpendicular
     /// flat-face normals, with the frame at its lowest corner.
     /// </summary>
-    private static (double length, double width, double height, BtlFrame frame) BoxOf(PartGeometry geometry)
+    private static (double length, double height, double width, BtlFrame frame) BoxOf(PartGeometry geometry)
     {
         var pts = new List<Vec3>();
         double[] pos = geometry.Mesh.Positions;
@@ -118,7 +118,7 @@ public static class BtlExporter
         pts.AddRange(geometry.Brep.Vertices);
         var normals = geometry.Brep.Faces.Where(FaceGeometry.IsFlat).Select(FaceGeometry.PlaneNormal).ToList();
         (Vec3 x, Vec3 y, Vec3 z) best = (new Vec3(1, 0, 0), new Vec3(0, 1, 0), new Vec3(0, 0, 1));
-        double bestArea = Area(best);
+        double bestVolume = Volume(best);
         // The world axes are only a starting value: the first perpendicular pair of face normals
         // always replaces them, whatever its volume, so they are kept only when the part has no
         // two perpendicular flat faces.
@@ -131,13 +131,12 @@ public static class BtlExporter
                 // more than 1e-6 from perpendicular are passed over.
                 if (Math.Abs(Vec3.Dot(x, y)) > 1e-6) continue;
                 Vec3 z = x ^ y;
-                // Area multiplies the three extents, so it compares box volumes.
-                double a = Area((x, y, z));
+                double v = Volume((x, y, z));
                 // A later pair must beat the best volume by more than 1e-6, so among equal boxes
                 // the first pair found stays.
-                if (!cross || a < bestArea - 1e-6) { best = (x, y, z); bestArea = a; cross = true; }
+                if (!cross || v < bestVolume - 1e-6) { best = (x, y, z); bestVolume = v; cross = true; }
             }
-        // Sorting by extent makes the longest direction the length and the shortest the height.
+        // Sorting by extent makes the longest direction the length and the shortest the width.
         // Example: world-aligned points spanning 2000 in X, 100 in Y and 50 in Z give 2000, 100
         // and 50 with the world axes.
         var sizes = new[] { best.x, best.y, best.z }.Select(d => (axis: PositiveAxis(d), dimension: Dimension(d)))
@@ -150,7 +149,7 @@ public static class BtlExporter
         return (sizes[0].dimension, sizes[1].dimension, sizes[2].dimension,
             new BtlFrame(Min(axisX) * axisX + Min(axisY) * axisY + Min(axisZ) * axisZ, axisX, axisY));
 
-        double Area((Vec3 x, Vec3 y, Vec3 z) t) => Dimension(t.x) * Dimension(t.y) * Dimension(t.z);
+        double Volume((Vec3 x, Vec3 y, Vec3 z) t) => Dimension(t.x) * Dimension(t.y) * Dimension(t.z);
         // Extents are projections of every collected point onto the direction, which gives
         // millimetres only for unit directions.
         double Dimension(Vec3 d) => pts.Max(p => Vec3.Dot(d, p)) - pts.Min(p => Vec3.Dot(d, p));
@@ -244,12 +243,12 @@ public static class BtlExporter
         if (rest.Count > 0)
         {
             // The copies that do not fit, as a part of their own in an orientation of the same size.
-            var minus = part with { Node = rest[0], Quantity = rest.Count, Copies = rest };
+            var restPart = part with { Node = rest[0], Quantity = rest.Count, Copies = rest };
             // The first leftover copy becomes the reference of the next call, which always writes
             // it, so each level writes at least one copy and the leftovers shrink until none
             // remain. Its orientation is restricted to the sizes already planned.
-            var basic = TimberRecognizer.Recognize(rest[0].Geometry!.Brep).Orientations.First(o => SameSize(o, member));
-            foreach (var item in PlanPart(minus, basic)) yield return item;
+            var orientation = TimberRecognizer.Recognize(rest[0].Geometry!.Brep).Orientations.First(o => SameSize(o, member));
+            foreach (var item in PlanPart(restPart, orientation)) yield return item;
         }
     }
 
@@ -374,5 +373,5 @@ public static class BtlExporter
 
     /// <summary>The part's material, or <paramref name="none"/> if the file says nothing for it.</summary>
     static string Material(string name, CadModel model, string none) =>
-        PartProperties.MaterialOf(name, model) is var m && m != "Not in file" ? m : none;
+        PartProperties.MaterialOf(name, model) is var m && m != PartProperties.NotInFile ? m : none;
 }

@@ -139,7 +139,7 @@ public static class BtlFeatures
                     f.Surface is BrepPlane &&
                     Axis(FaceGeometry.PlaneNormal(f)) == axis &&
                     Math.Abs(At(Local(((BrepPlane)f.Surface!).Location), axis) - at) <= Tol &&
-                    FaceGeometry.OutlinePoints(f).All(p => Distance2(Local(p), centre, axis) <= r + Tol));
+                    FaceGeometry.OutlinePoints(f).All(p => RadialDistance(Local(p), centre, axis) <= r + Tol));
                 if (bottomFace is null)
                     return BtlFeatureResult.No(BlindNoBottomText);
                 holeBottoms.Add(bottomFace);
@@ -180,7 +180,7 @@ public static class BtlFeatures
         // Cells lie between neighbouring sorted planes; an uncut member has just its two planes
         // per axis and so gives one cell.
         int cols = planes[0].Count - 1, rows = planes[1].Count - 1, sections = planes[2].Count - 1;
-        bool[,,] solid = new bool[cols, rows, sections];
+        bool[,,] cutAway = new bool[cols, rows, sections];
 
         for (int c = 0; c < cols; c++)
             for (int r = 0; r < rows; r++)
@@ -194,7 +194,7 @@ public static class BtlFeatures
                     // 1200 and by the far end, 2 hits, while one at Y 100 is crossed only by the
                     // far end, 1 hit.
                     int hits = perp.Count(p => p.Position > cx && Inside(p.Segments, cy, cz));
-                    solid[c, r, k] = hits % 2 == 0;               // even: outside the member, so cut away
+                    cutAway[c, r, k] = hits % 2 == 0;               // even: outside the member, so cut away
                 }
 
         List<BtlNotch> notches = new();
@@ -203,7 +203,7 @@ public static class BtlFeatures
             for (int r0 = 0; r0 < rows; r0++)
                 for (int k0 = 0; k0 < sections; k0++)
                 {
-                    if (!solid[c0, r0, k0] || taken[c0, r0, k0]) continue;
+                    if (!cutAway[c0, r0, k0] || taken[c0, r0, k0]) continue;
 
                     // Walk the connected cells: one notch is one set of them.
                     List<(int, int, int)> cells = new();
@@ -221,7 +221,7 @@ public static class BtlFeatures
                         {
                             int c2 = c + step.Item1, r2 = r + step.Item2, k2 = k + step.Item3;
                             if (c2 < 0 || r2 < 0 || k2 < 0 || c2 >= cols || r2 >= rows || k2 >= sections ||
-                                taken[c2, r2, k2] || !solid[c2, r2, k2]) continue;
+                                taken[c2, r2, k2] || !cutAway[c2, r2, k2]) continue;
                             taken[c2, r2, k2] = true;
                             todo.Push((c2, r2, k2));
                         }
@@ -255,7 +255,7 @@ public static class BtlFeatures
     /// Returns the straight distance in the hole's cross-plane, X with Z for a Y hole and X with Y
     /// for a Z hole, with the square root taken; the coordinate along the axis plays no part.
     /// </summary>
-    private static double Distance2(Vec3 p, Vec3 centre, int axis)
+    private static double RadialDistance(Vec3 p, Vec3 centre, int axis)
     {
         double dx = p.X - centre.X;
         double dz = axis == 1 ? p.Z - centre.Z : p.Y - centre.Y;

@@ -57,7 +57,7 @@ public static class BtlNotches
             };
 
             // Which of its sides are open: at either end of the member, or at either edge of the face.
-            int floatingEnd =
+            int openSides =
                 (n.X0  <= Tol ? 1 : 0) |
                 (n.X1 >= length - Tol ? 2 : 0) |
                 (b  <= Tol ? 4 : 0) |
@@ -67,7 +67,7 @@ public static class BtlNotches
             processes.Add(new BtlProcess($"4-032-{axis} Notch", new (string, double)[]
             {
                 ("P01", n.X0), ("P02", b),
-                ("P04", floatingEnd),
+                ("P04", openSides),
                 ("P11", y), ("P12", n.X1 - n.X0), ("P13", c - b)
             }, "Notch"));
         }

@@ -135,11 +135,11 @@ public static class BtlxWriter
         // Only the first space-separated token counts; "2-010-3 rest" gives 2, 010 and 3, which
         // becomes a JackRafterCut oriented at start on reference plane 3.
         var key = pr.Key.Split(' ')[0].Split('-');
-        bool kerf = key.Length == 3 && (key[0] == "1" || key[0] == "2") && (key[1] == "010" || key[1] == "011");
-        bool lap = key.Length == 3 && key[0] == "4" && key[1] == "040";
-        bool mortise = key.Length == 3 && key[0] == "4" && key[1] == "032";
+        bool cut = key.Length == 3 && (key[0] == "1" || key[0] == "2") && (key[1] == "010" || key[1] == "011");
+        bool drilling = key.Length == 3 && key[0] == "4" && key[1] == "040";
+        bool notch = key.Length == 3 && key[0] == "4" && key[1] == "032";
         // An unrecognised key stops the whole export with an exception instead of being skipped.
-        if (!kerf && !lap && !mortise)
+        if (!cut && !drilling && !notch)
             throw new InvalidOperationException("BTLx: \"" + pr.Key +
                 "\" is not a process truNC writes.");
         // ReferencePlaneID is the third key field; int.Parse throws if it is not a number.
@@ -151,7 +151,7 @@ public static class BtlxWriter
             new XAttribute("ProcessID", id),
             new XAttribute("ReferencePlaneID", int.Parse(key[2], CultureInfo.InvariantCulture)),
         };
-        if (mortise)
+        if (notch)
         {
             // P04 is read as bit flags, and a clear bit means that face is limited; with P04 = 5,
             // start and front get "no", while end and back get "yes".
@@ -181,7 +181,7 @@ public static class BtlxWriter
                     new XAttribute("FaceLimitedTop", "yes"),
                     new XAttribute("FaceLimitedBottom", "yes")));
         }
-        if (lap)
+        if (drilling)
         {
             // A key with 4 and 040 is written as a Drilling, and a through process leaves its
             // depth unlimited.
@@ -259,7 +259,7 @@ public static class BtlxWriter
             Encoding.UTF8.GetBytes(
                 $"{salt}\n{sourceFileName}\n{partName}\n{singleMemberNumber}\n{copy}"));
         // SHA-1 gives 20 bytes; the first 16 form the GUID.
-        var bytes = hash[..16].ToArray();
+        var bytes = hash[..16];
         // Sets version 5 (name-based SHA-1) in byte 6 and the RFC 4122 variant in byte 8.
         bytes[6] = (byte)((bytes[6] & 0x0F) | 0x50);
         bytes[8] = (byte)((bytes[8] & 0x3F) | 0x80);

@@ -28,7 +28,7 @@ public static class TimberRecognizer
         for (var i = 0; i < flat.Count; i++)
             for (var j = i + 1; j < flat.Count; j++)
             {
-                var ni = truNC.Model.FaceGeometry.PlaneNormal(flat[i]);
+                var ni = FaceGeometry.PlaneNormal(flat[i]);
                 var nj = FaceGeometry.PlaneNormal(flat[j]);
                 // Pairs of faces that are not perpendicular within AngleTol are skipped, so
                 // parallel faces and sloped cuts add no direction.
@@ -53,8 +53,8 @@ public static class TimberRecognizer
         }
         if (found.Count > 0)
         {
-            var welcome = Longest(found);
-            return new TimberResult(welcome[0], null, false) { Orientations = welcome };
+            var members = Longest(found);
+            return new TimberResult(members[0], null, false) { Orientations = members };
         }
         return bestBlocker ?? No("it is not a straight member");
     }
@@ -80,13 +80,13 @@ public static class TimberRecognizer
         {
             // Every face whose normal is not perpendicular to the direction counts as an end face,
             // including sloped end cuts.
-            if (Math.Abs(Vec3.Dot(truNC.Model.FaceGeometry.PlaneNormal(face), primary)) < AngleTol) longFaces.Add(face);
+            if (Math.Abs(Vec3.Dot(FaceGeometry.PlaneNormal(face), primary)) < AngleTol) longFaces.Add(face);
             else ends.Add(face);
         }
         var normals = new List<Vec3>();
         foreach (var face in longFaces)
         {
-            var n = truNC.Model.FaceGeometry.PlaneNormal(face);
+            var n = FaceGeometry.PlaneNormal(face);
             if (!normals.Any(x => Math.Abs(Vec3.Dot(x, n)) > 1 - AngleTol)) normals.Add(n);
         }
         if (normals.Count != 2 || Math.Abs(Vec3.Dot(normals[0], normals[1])) > AngleTol) return No("the cross-section is not a rectangle");
@@ -98,7 +98,7 @@ public static class TimberRecognizer
         var extentHeight = Extent(brep.Vertices, height);
         foreach (var face in longFaces)
         {
-            var normal = truNC.Model.FaceGeometry.PlaneNormal(face);
+            var normal = FaceGeometry.PlaneNormal(face);
             // The long faces have only two normal directions, so the dot product with width is
             // near 1 or near 0, and 0.5 separates them.
             var axis = Math.Abs(Vec3.Dot(normal, width)) > 0.5 ? width : height;
@@ -190,12 +190,12 @@ public static class TimberRecognizer
     private static TimberResult? FeatureAxis(Brep brep, Vec3 d, double length)
     {
         if (brep.Faces.Any(f => { var s = f.Surface; return s is not BrepPlane and not BrepCylinder; })) return null;
-        var normals = brep.Faces.Where(f => f.Surface is BrepPlane).Select(truNC.Model.FaceGeometry.PlaneNormal).ToList();
-        var boundingPlates = new List<Vec3>();
+        var normals = brep.Faces.Where(f => f.Surface is BrepPlane).Select(FaceGeometry.PlaneNormal).ToList();
+        var sideNormals = new List<Vec3>();
         foreach (var n in normals.Where(n => Math.Abs(Vec3.Dot(n, d)) < AngleTol))
-            if (!boundingPlates.Any(x => Math.Abs(Vec3.Dot(x, n)) > 1 - AngleTol)) boundingPlates.Add(n);
-        if (boundingPlates.Count < 2) return null;
-        if (boundingPlates.Count > 2 || Math.Abs(Vec3.Dot(boundingPlates[0], boundingPlates[1])) > AngleTol)
+            if (!sideNormals.Any(x => Math.Abs(Vec3.Dot(x, n)) > 1 - AngleTol)) sideNormals.Add(n);
+        if (sideNormals.Count < 2) return null;
+        if (sideNormals.Count > 2 || Math.Abs(Vec3.Dot(sideNormals[0], sideNormals[1])) > AngleTol)
             return Unsupported(AngledFeatureText);
         if (normals.Any(n => Math.Abs(Vec3.Dot(n, d)) > AngleTol && Math.Abs(Vec3.Dot(n, d)) < 1 - AngleTol))
             return Unsupported(AngledFeatureText);
@@ -203,11 +203,11 @@ public static class TimberRecognizer
         {
             var axis = Unit(cylinder.Axis);
             if (Math.Abs(Vec3.Dot(axis, d)) > AngleTol) return null;
-            if (!boundingPlates.Any(x => Math.Abs(Vec3.Dot(x, axis)) > 1 - AngleTol))
+            if (!sideNormals.Any(x => Math.Abs(Vec3.Dot(x, axis)) > 1 - AngleTol))
                 return Unsupported("it has a hole at an angle (not supported yet)");
         }
-        var width = Unit(boundingPlates[0]);
-        var height = Unit(boundingPlates[1]);
+        var width = Unit(sideNormals[0]);
+        var height = Unit(sideNormals[1]);
         var extentWidth = Extent(brep.Vertices, width);
         var extentHeight = Extent(brep.Vertices, height);
         var start = brep.Vertices.Min(v => Vec3.Dot(d, v));
@@ -215,17 +215,17 @@ public static class TimberRecognizer
         var flats = brep.Faces.Where(f => f.Surface is BrepPlane).ToList();
         // Keeps faces whose normal runs along d, and only those lying on the start or stop plane
         // become end faces, so a notch bottom inside the length is ignored.
-        var longFaces = flats.Where(f => Math.Abs(Vec3.Dot(FaceGeometry.PlaneNormal(f), d)) > 1 - AngleTol).ToList();
+        var ends = flats.Where(f => Math.Abs(Vec3.Dot(FaceGeometry.PlaneNormal(f), d)) > 1 - AngleTol).ToList();
         double FacePosition(BrepFace f) => Vec3.Dot(d, ((BrepPlane)f.Surface).Location);
-        var startEnd = longFaces.Where(f => Math.Abs(FacePosition(f) - start) <= LengthTol).ToList();
-        var stopEnd = longFaces.Where(f => Math.Abs(FacePosition(f) - stop) <= LengthTol).ToList();
+        var startEnd = ends.Where(f => Math.Abs(FacePosition(f) - start) <= LengthTol).ToList();
+        var stopEnd = ends.Where(f => Math.Abs(FacePosition(f) - stop) <= LengthTol).ToList();
         if (startEnd.Count == 0 || stopEnd.Count == 0) return No("it does not have faces at both ends");
         var widthIsTaller = Math.Abs(extentWidth - extentHeight) > LengthTol ? extentWidth >= extentHeight : !Before(height, width, HeightPreference);
-        var result = new TimberMember(
+        var member = new TimberMember(
             length, Math.Max(extentWidth, extentHeight), Math.Min(extentWidth, extentHeight),
             d, PositiveAxis(widthIsTaller ? width : height), PositiveAxis(widthIsTaller ? height : width),
             startEnd, stopEnd) { HasFeatures = true };
-        return new TimberResult(result, null, false);
+        return new TimberResult(member, null, false);
     }
 
     /// <summary>
