@@ -82,7 +82,7 @@ public static class DxfExporter
         // The chosen face wins only when CanBeExportFace accepts it. Otherwise the default face
         // for the DxfDefaultNearer option is used, and that default may itself be null.
         var face = chosen is int n && ExportFaces.CanBeExportFace(brep, n)
-            ? (int?)n
+            ? n
             : ExportFaces.Default(brep, options.DxfDefaultNearer);
         if (face == null) return null;
         var profile = FaceProfiler.Profile(geometry, face.Value);
@@ -102,7 +102,7 @@ public static class DxfExporter
         // Makes the same face choice as Force, so the status line explains exactly why Force gave
         // up on the part.
         var face = chosen is int n && ExportFaces.CanBeExportFace(brep, n)
-            ? (int?)n
+            ? n
             : ExportFaces.Default(brep, (options ?? ExportOptions.Default).DxfDefaultNearer);
         if (face == null) return ForcedNoFaceText;
         // Returns the profiler's own reason for the face that Force would try.

@@ -34,7 +34,7 @@ public static class FaceProfiler
     {
         var brep = geometry.Brep;
         if (faceIndex < 0 || faceIndex >= brep.Faces.Count || !FaceGeometry.IsFlat(brep.Faces[faceIndex]))
-            return new FaceProfileResult(null, "Only a flat face can be an export face");
+            return new FaceProfileResult(null, ExportFaces.NotFlatText);
 
         var face = brep.Faces[faceIndex];
         if (FaceGeometry.OutwardNormal(geometry, faceIndex) is not {} n)

@@ -51,15 +51,15 @@ public static class PlateRecognizer
         var p2 = ((BrepPlane)big2.Surface).Location;
         // These are the offsets of the two planes along the oriented normal; their difference is
         // the thickness, and the face with the larger offset becomes upper.
-        double higher = Dot(n1, p1);
-        double lower = Dot(n1, p2);
-        double thickness = Math.Abs(lower - higher);
+        double offset1 = Dot(n1, p1);
+        double offset2 = Dot(n1, p2);
+        double thickness = Math.Abs(offset2 - offset1);
         if (thickness < LengthTol)
             return No("its two largest flat faces lie in the same plane");
 
-        var upper = lower > higher ? big2 : big1;
-        double minD = Math.Min(higher, lower);
-        double maxD = Math.Max(higher, lower);
+        var upper = offset2 > offset1 ? big2 : big1;
+        double minD = Math.Min(offset1, offset2);
+        double maxD = Math.Max(offset1, offset2);
 
         foreach (var face in faces)
         {
@@ -97,10 +97,10 @@ public static class PlateRecognizer
                 return No("it is not the same thickness everywhere");
         }
 
-        // face_ is the broad face that is not upper; with fromOppositeFace the profile is read
+        // lower is the broad face that is not upper; with fromOppositeFace the profile is read
         // from it, viewed along the reversed normal.
-        var face_ = ReferenceEquals(upper, big1) ? big2 : big1;
-        var chosen = fromOppositeFace ? face_ : upper;
+        var lower = ReferenceEquals(upper, big1) ? big2 : big1;
+        var chosen = fromOppositeFace ? lower : upper;
         var outward = fromOppositeFace ? -1.0 * n1 : n1;
 
         // In-plane axis: world X projected onto the chosen face, or world Y
@@ -115,19 +115,19 @@ public static class PlateRecognizer
         if (fromOppositeFace && flipX)
             alongX = -1.0 * alongX;
 
-        // frame = alongX ^ (outward ^ alongX) equals outward, because alongX is a unit vector
+        // normal = alongX ^ (outward ^ alongX) equals outward, because alongX is a unit vector
         // square to it; it serves as the viewing normal that sets each arc's direction.
-        var row1 = outward ^ alongX;
-        var frame = alongX ^ row1;
-        var outer = chosen.Outline.Select(e => ToProfile(e, frame, alongX, row1)).ToList();
+        var alongY = outward ^ alongX;
+        var normal = alongX ^ alongY;
+        var outer = chosen.Outline.Select(e => ToProfile(e, normal, alongX, alongY)).ToList();
         var holes = chosen.Holes
-            .Select(h => (IReadOnlyList<ProfileEntity>)h.Select(e => ToProfile(e, frame, alongX, row1)).ToList())
+            .Select(h => h.Select(e => ToProfile(e, normal, alongX, alongY)).ToList())
             .ToList();
 
         // Move the profile so its extent starts at the origin.
         var (minX, minY, maxX, maxY) = Extent(outer);
         outer = outer.Select(e => Shift(e, -minX, -minY)).ToList();
-        holes = holes.Select(h => (IReadOnlyList<ProfileEntity>)h.Select(e => Shift(e, -minX, -minY)).ToList()).ToList();
+        holes = holes.Select(h => h.Select(e => Shift(e, -minX, -minY)).ToList()).ToList();
 
         // The outline is tested first, then the holes in order; only the first problem is
         // reported, with holes numbered from 1.
@@ -144,7 +144,7 @@ public static class PlateRecognizer
                 holes,
                 maxX - minX,
                 maxY - minY),
-            null, upper, face_);
+            null, upper, lower);
     }
 
     private static PlateResult No(string reason) => new(null, reason, null, null);
