@@ -102,8 +102,8 @@ public static class MemberRecognizer
             return No("it does not have exactly two square end faces");
         // The end lying lower along d is the start. It supplies the cross-section and must sit at
         // lengthMin, the same origin the hole positions use.
-        var square = ends.OrderBy(e => Dot(d, ((BrepPlane)e.Surface).Location)).First();
-        if (Math.Abs(Dot(d, ((BrepPlane)square.Surface).Location) - lengthMin) > LengthTol)
+        var startFace = ends.OrderBy(e => Dot(d, ((BrepPlane)e.Surface).Location)).First();
+        if (Math.Abs(Dot(d, ((BrepPlane)startFace.Surface).Location) - lengthMin) > LengthTol)
             return No("end faces are not at the ends");
 
         // Its cross-section, read from the starting end face in a basis e1, e2 across d.
@@ -114,7 +114,7 @@ public static class MemberRecognizer
         var outline = new List<(double, double, double, double)>();
         var radii = new List<double>();
         var outlineLength = 0.0;
-        foreach (var c in square.Outline)
+        foreach (var c in startFace.Outline)
         {
             // Lines and arcs alike add to this perimeter, which is passed on with the member.
             outlineLength += c.Length;
@@ -130,7 +130,7 @@ public static class MemberRecognizer
                     return Unsupported("the cross-section has a curve that is not a line or a circular arc (only I-shapes are supported so far)");
             }
         }
-        if (square.Holes.Count != 0)
+        if (startFace.Holes.Count != 0)
             return Unsupported("the cross-section is hollow (only I-shapes are supported so far)");
         // The flanges may run along e1 or along e2; both are tried.
         var section = TryISection(outline, radii, horizontalIsE1: true)
@@ -164,18 +164,18 @@ public static class MemberRecognizer
             var x = Dot(d, center) - lengthMin;
             // Start at the extremes so the first vertex sets both; depth is the wall's span along
             // the hole axis.
-            var bore = double.MaxValue;
+            var boreStart = double.MaxValue;
             var boreEnd = double.MinValue;
             foreach (var part in parts)
             {
                 foreach (var v in part.Vertices)
                 {
                     var a = Dot(axis, v);
-                    bore = Math.Min(bore, a);
+                    boreStart = Math.Min(boreStart, a);
                     boreEnd = Math.Max(boreEnd, a);
                 }
             }
-            var depth = boreEnd - bore;
+            var depth = boreEnd - boreStart;
             // The axis is parallel to up, whichever way it points: a flange hole.
             if (Math.Abs(Math.Abs(Dot(axis, up)) - 1) < AngleTol)
             {
@@ -185,7 +185,7 @@ public static class MemberRecognizer
                 // example, with up=(0,0,1), axis=(0,0,-1) and a bore at z 180..190, the values
                 // -190..-180 give a midpoint of -185, times -1 gives 185. That is above a middle
                 // of 95, so the hole goes to 'o'.
-                var upper = (bore + boreEnd) / 2 * Math.Sign(Dot(axis, up)) > (upMin + upMax) / 2;
+                var upper = (boreStart + boreEnd) / 2 * Math.Sign(Dot(axis, up)) > (upMin + upMax) / 2;
                 var s = Dot(side, center) - sideMin;
                 holes.Add(new MemberHole(upper ? 'o' : 'u', x, s, diameter));
             }
@@ -247,12 +247,12 @@ public static class MemberRecognizer
         // Of the six vertical lines, four are flange tips at uMin/uMax; the other two are the web
         // faces, merged within tolerance. For example, u 96.75 and 103.25 give a web of 6.5
         // centred on 100 in a width of 200.
-        var webThicks = vert.Select(q => q.P1).Where(u => Math.Abs(u - uMin) > LengthTol && Math.Abs(u - uMax) > LengthTol).Distinct(new TolComparer()).ToList();
-        if (webThicks.Count != 2)
+        var webFaces = vert.Select(q => q.P1).Where(u => Math.Abs(u - uMin) > LengthTol && Math.Abs(u - uMax) > LengthTol).Distinct(new TolComparer()).ToList();
+        if (webFaces.Count != 2)
             return null;
-        var webThickness = Math.Abs(webThicks[1] - webThicks[0]);
+        var webThickness = Math.Abs(webFaces[1] - webFaces[0]);
         var uMid = (uMin + uMax) / 2;
-        if (Math.Abs((webThicks[0] + webThicks[1]) / 2 - uMid) > LengthTol)
+        if (Math.Abs((webFaces[0] + webFaces[1]) / 2 - uMid) > LengthTol)
             return null;
         // Radius 0 stands for a section with sharp corners.
         return new ISection(horizontalIsE1, height, width, flangeThickness, webThickness, radii.Count == 4 ? radii[0] : 0);
@@ -323,7 +323,7 @@ public static class MemberRecognizer
         return c[i] < 0 ? -1 * v : v;
     }
 
-    static double Dot(Vec3 a, Vec3 b) => truNC.Model.Vec3.Dot(a, b);
+    static double Dot(Vec3 a, Vec3 b) => Vec3.Dot(a, b);
 
     /// <summary>
     /// The result has length 1 for any vector with non-zero length.

@@ -82,8 +82,7 @@ public static class Nc1Exporter
 			// always written as a member even if it is also forced.
 			if (!result.IsMember && forced is not null && forced.Contains(part.Node))
 			{
-				(PlateProfile outline, double t)? p = ForcedPlate(part, model, options);
-				if (p is { } pr) { forcedPlate = pr.outline; forcedThickness = pr.t; }
+				if (ForcedPlate(part, model, options) is { } pr) { forcedPlate = pr.Outline; forcedThickness = pr.Thickness; }
 			}
 
 			string? file = null;
@@ -126,23 +125,14 @@ public static class Nc1Exporter
 		DxfPlanItem planned = DxfExporter.Plan(
 			[part], model, options, new HashSet<AssemblyNode> { part.Node })[0];
 
-		PlateProfile? outline;
-
-		if (planned.WillWrite && planned.DrawnProfile is { } p) outline = p;
-		else return null;
+		if (!planned.WillWrite || planned.DrawnProfile is not { } outline) return null;
 
 		// A recognized plate brings its own thickness.
 		if (planned.Plate.IsPlate && !planned.IsFaceProfile) return (outline, planned.Plate.Profile!.Thickness);
 
-		// Otherwise the thickness is the part's extent along the exported face's outward normal.
-		Model.Vec3 normal;
-
-		// ExportFace is 1-based; with no face the index is computed but unused, because the next
-		// line returns null.
-		int faceIndex = (planned.ExportFace ?? 1) - 1;
-
-		if (planned.ExportFace is { } && Model.FaceGeometry.OutwardNormal(part.Node.Geometry!, faceIndex) is { } n) normal = n;
-		else return null;
+		// Otherwise the thickness is the part's extent along the exported face's outward normal;
+		// ExportFace is 1-based.
+		if (planned.ExportFace is not { } face || FaceGeometry.OutwardNormal(part.Node.Geometry!, face - 1) is not { } normal) return null;
 
 		double[] positions = part.Node.Geometry!.Mesh.Positions;
 
@@ -206,7 +196,7 @@ public static class Nc1Exporter
 			var info = new Nc1PartInfo(
 				fileBase,
 				p.Part.Name,
-				quality == "Not in file" ? "" : quality,
+				quality == PartProperties.NotInFile ? "" : quality,
 				p.Part.Quantity,
 				p.Part.Node.Name,
 				options.Nc1SteelWeight && p.Member.Member is { } m ? SteelWeightPerMetre(m) : 0);

@@ -50,7 +50,7 @@ public static class Nc1PlateWriter
 		Num(0);
 		// Height in mm × thickness in mm × 1e-6 gives m², and × 7850 kg/m³ gives kg per metre of
 		// length.
-		Num(steelWeight ? profile.Height * thickness * 1e-6 * 7850 : 0);
+		Num(steelWeight ? profile.Height * thickness * 1e-6 * Nc1Exporter.SteelDensity : 0);
 		// This is the only header value written to three decimals; 2 × (Height + thickness) /
 		// 1000, so Height 200 and thickness 10 give "0.420".
 		Field((2 * (profile.Height + thickness) / 1000).ToString("0.000", CultureInfo.InvariantCulture));
