@@ -74,7 +74,7 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// The hex that Edited saves; Show replaces this starting value before the window appears.
     /// </summary>
-    private string _colour = "#4F7BC4";
+    private string _colour = UserSettings.DefaultHighlightColour;
 
     /// <summary>Select one of the swatches.</summary>
     private void ShowColour(string hex)
@@ -172,30 +172,30 @@ public partial class SettingsWindow : Window
         SlowDoubleClickBox.IsChecked = s.RenameBySlowDoubleClick;
         ShowColour(s.HighlightColour);
         FitOnOpenBox.IsChecked = s.FitOnOpen;
-        (s.ResetViewFits == "Selection" ? ResetSelectionRadio : ResetShownRadio).IsChecked = true;
+        (s.ResetViewFits == UserSettings.ResetViewSelection ? ResetSelectionRadio : ResetShownRadio).IsChecked = true;
         ExportFacesAtStartBox.IsChecked = s.ShowExportFacesAtStart;
         ConfirmReplaceBox.IsChecked = s.ConfirmReplace;
         ExportHiddenBox.IsChecked = s.ExportHiddenItems;
 
-        (s.BtlVersion == "BTLx" ? BtlxRadio : Btl106Radio).IsChecked = true;
+        (s.BtlVersion == UserSettings.Btlx ? BtlxRadio : Btl106Radio).IsChecked = true;
         BtlxVersionBox.SelectedItem = s.BtlxVersion;
         BtlPrependBox.Text = s.BtlPrepend;
         BtlAppendBox.Text = s.BtlAppend;
-        (s.BtlDesignation == "Text" ? DesignationTextRadio : DesignationTreeNameRadio).IsChecked = true;
+        (s.BtlDesignation == UserSettings.DesignationText ? DesignationTextRadio : DesignationTreeNameRadio).IsChecked = true;
         BtlNoDescriptionBox.Text = s.BtlNoDescription;
         BtlNoMaterialBox.Text = s.BtlNoMaterial;
-        (s.BtlGrain == "Longest" ? GrainLongestRadio : GrainMatchRadio).IsChecked = true;
-        (s.BtlOrient == "ViewOnly" ? OrientViewOnlyRadio : s.BtlOrient == "MovesBtl" ? OrientMovesBtlRadio : OrientAskRadio).IsChecked = true;
+        (s.BtlGrain == UserSettings.GrainLongest ? GrainLongestRadio : GrainMatchRadio).IsChecked = true;
+        (s.BtlOrient == UserSettings.OrientViewOnly ? OrientViewOnlyRadio : s.BtlOrient == UserSettings.OrientMovesBtl ? OrientMovesBtlRadio : OrientAskRadio).IsChecked = true;
 
         Nc1PrependBox.Text = s.Nc1Prepend;
         Nc1AppendBox.Text = s.Nc1Append;
-        (s.Nc1ProfileOrder == "CodeThenName" ? CodeThenNameRadio : NameThenCodeRadio).IsChecked = true;
-        (s.Nc1WeightPerMetre == "Steel7850" ? WeightSteelRadio : WeightZeroRadio).IsChecked = true;
+        (s.Nc1ProfileOrder == UserSettings.CodeThenName ? CodeThenNameRadio : NameThenCodeRadio).IsChecked = true;
+        (s.Nc1WeightPerMetre == UserSettings.WeightSteel ? WeightSteelRadio : WeightZeroRadio).IsChecked = true;
 
         DxfPrependBox.Text = s.DxfPrepend;
         DxfAppendBox.Text = s.DxfAppend;
-        (s.DxfDefaultFace == "Nearer" ? FaceNearerRadio : FaceFurtherRadio).IsChecked = true;
-        (s.DxfMirror == "FlipX" ? MirrorFlipXRadio : MirrorFlipYRadio).IsChecked = true;
+        (s.DxfDefaultFace == UserSettings.FaceNearer ? FaceNearerRadio : FaceFurtherRadio).IsChecked = true;
+        (s.DxfMirror == UserSettings.MirrorFlipX ? MirrorFlipXRadio : MirrorFlipYRadio).IsChecked = true;
 
         UpdateEnabled();
         UpdateExamples();
@@ -245,15 +245,14 @@ public partial class SettingsWindow : Window
     {
         // Checks run in tab order: BTL, NC-1, DXF names, then the BTL values. The first failure
         // returns, so one message is shown and one tab is selected.
-        var colour = _colour;
         var edited = _current.Clone();
         edited.ShowSelectPartTip = ShowTipBox.IsChecked == true;
         edited.ShowDuplicatesMessage = ShowDuplicatesBox.IsChecked == true;
         edited.HideDuplicates = DuplicatesHideRadio.IsChecked == true;
         edited.RenameBySlowDoubleClick = SlowDoubleClickBox.IsChecked == true;
-        edited.HighlightColour = colour.ToUpperInvariant();
+        edited.HighlightColour = _colour.ToUpperInvariant();
         edited.FitOnOpen = FitOnOpenBox.IsChecked == true;
-        edited.ResetViewFits = ResetSelectionRadio.IsChecked == true ? "Selection" : "Shown";
+        edited.ResetViewFits = ResetSelectionRadio.IsChecked == true ? UserSettings.ResetViewSelection : UserSettings.ResetViewShown;
         edited.ShowExportFacesAtStart = ExportFacesAtStartBox.IsChecked == true;
         edited.ConfirmReplace = ConfirmReplaceBox.IsChecked == true;
         edited.ExportHiddenItems = ExportHiddenBox.IsChecked == true;
@@ -277,28 +276,28 @@ public partial class SettingsWindow : Window
             return null;
         }
 
-        edited.BtlVersion = BtlxRadio.IsChecked == true ? "BTLx" : "10.6";
+        edited.BtlVersion = BtlxRadio.IsChecked == true ? UserSettings.Btlx : UserSettings.Btl106;
         // Used when no BTLx version is selected.
-        edited.BtlxVersion = BtlxVersionBox.SelectedItem as string ?? "2.3.1";
+        edited.BtlxVersion = BtlxVersionBox.SelectedItem as string ?? truNC.Export.Btl.BtlxWriter.DefaultVersion;
         edited.BtlPrepend = btlParts.Value.prepend;
         edited.BtlAppend = btlParts.Value.append;
-        edited.BtlDesignation = text ? "Text" : "TreeName";
+        edited.BtlDesignation = text ? UserSettings.DesignationText : UserSettings.DesignationTreeName;
         // A blank description, allowed only with TreeName, keeps the value from the cloned
         // settings rather than saving a blank.
         if (!string.IsNullOrWhiteSpace(BtlNoDescriptionBox.Text)) edited.BtlNoDescription = BtlNoDescriptionBox.Text;
         edited.BtlNoMaterial = BtlNoMaterialBox.Text;
-        edited.BtlGrain = GrainLongestRadio.IsChecked == true ? "Longest" : "MatchSection";
-        edited.BtlOrient = OrientViewOnlyRadio.IsChecked == true ? "ViewOnly" : OrientMovesBtlRadio.IsChecked == true ? "MovesBtl" : "Ask";
+        edited.BtlGrain = GrainLongestRadio.IsChecked == true ? UserSettings.GrainLongest : UserSettings.GrainMatchSection;
+        edited.BtlOrient = OrientViewOnlyRadio.IsChecked == true ? UserSettings.OrientViewOnly : OrientMovesBtlRadio.IsChecked == true ? UserSettings.OrientMovesBtl : UserSettings.OrientAsk;
 
         edited.Nc1Prepend = nc1Parts.Value.prepend;
         edited.Nc1Append = nc1Parts.Value.append;
-        edited.Nc1ProfileOrder = CodeThenNameRadio.IsChecked == true ? "CodeThenName" : "NameThenCode";
-        edited.Nc1WeightPerMetre = WeightSteelRadio.IsChecked == true ? "Steel7850" : "Zero";
+        edited.Nc1ProfileOrder = CodeThenNameRadio.IsChecked == true ? UserSettings.CodeThenName : UserSettings.NameThenCode;
+        edited.Nc1WeightPerMetre = WeightSteelRadio.IsChecked == true ? UserSettings.WeightSteel : UserSettings.WeightZero;
 
         edited.DxfPrepend = dxfParts.Value.prepend;
         edited.DxfAppend = dxfParts.Value.append;
-        edited.DxfDefaultFace = FaceNearerRadio.IsChecked == true ? "Nearer" : "Further";
-        edited.DxfMirror = MirrorFlipXRadio.IsChecked == true ? "FlipX" : "FlipY";
+        edited.DxfDefaultFace = FaceNearerRadio.IsChecked == true ? UserSettings.FaceNearer : UserSettings.FaceFurther;
+        edited.DxfMirror = MirrorFlipXRadio.IsChecked == true ? UserSettings.MirrorFlipX : UserSettings.MirrorFlipY;
         return edited;
     }
 

@@ -4,6 +4,7 @@
  * an append text, and Stem joins them around a name and passes the result through
  * DxfExporter.SafeFileName. The BTL, NC1 and DXF options are kept here for those exporters.
  */
+using truNC.Export.Btl;
 using truNC.Export.Dxf;
 using truNC.Model;
 
@@ -45,10 +46,10 @@ public sealed record ExportOptions
     public bool BtlNoDescriptionTreeName { get; init; } = true;
 
     /// <summary>The BTL description written when there is none.</summary>
-    public string BtlNoDescription { get; init; } = "NONE";
+    public string BtlNoDescription { get; init; } = BtlExporter.None;
 
     /// <summary>The BTL material written when there is none.</summary>
-    public string BtlNoMaterial { get; init; } = "NONE";
+    public string BtlNoMaterial { get; init; } = BtlExporter.None;
 
     public bool BtlGrainLongest { get; init; }
 

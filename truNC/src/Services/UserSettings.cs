@@ -103,17 +103,17 @@ public sealed class UserSettings
     public string BtlVersion { get; set; } = Btl106;
     /// <summary>
     /// Used only when BtlVersion is Btlx. Normalize keeps the value only when BtlxWriter.Versions
-    /// lists it, and otherwise sets it back to 2.3.1.
+    /// lists it, and otherwise sets it back to BtlxWriter.DefaultVersion.
     /// </summary>
-    public string BtlxVersion { get; set; } = "2.3.1";
+    public string BtlxVersion { get; set; } = BtlxWriter.DefaultVersion;
     public string BtlPrepend { get; set; } = "";
     public string BtlAppend { get; set; } = "";
     public string BtlDesignation { get; set; } = DesignationTreeName;
     /// <summary>
     /// Normalize turns a blank or null value here, and in BtlNoMaterial, back into NONE.
     /// </summary>
-    public string BtlNoDescription { get; set; } = "NONE";
-    public string BtlNoMaterial { get; set; } = "NONE";
+    public string BtlNoDescription { get; set; } = BtlExporter.None;
+    public string BtlNoMaterial { get; set; } = BtlExporter.None;
     public string BtlGrain { get; set; } = GrainMatchSection;
     public string BtlOrient { get; set; } = OrientAsk;
 
@@ -210,7 +210,7 @@ public sealed class UserSettings
         if (ResetViewFits != ResetViewShown && ResetViewFits != ResetViewSelection)
             ResetViewFits = ResetViewShown;
         if (BtlVersion != Btl106 && BtlVersion != Btlx) BtlVersion = Btl106;
-        if (!BtlxWriter.Versions.Contains(BtlxVersion)) BtlxVersion = "2.3.1";
+        if (!BtlxWriter.Versions.Contains(BtlxVersion)) BtlxVersion = BtlxWriter.DefaultVersion;
         if (BtlGrain != GrainMatchSection && BtlGrain != GrainLongest) BtlGrain = GrainMatchSection;
         if (BtlOrient != OrientAsk && BtlOrient != OrientViewOnly && BtlOrient != OrientMovesBtl)
             BtlOrient = OrientAsk;
@@ -223,8 +223,8 @@ public sealed class UserSettings
         if (BtlDesignation != DesignationTreeName && BtlDesignation != DesignationText)
             BtlDesignation = DesignationTreeName;
         // The two names written in the BTL are never empty.
-        if (string.IsNullOrWhiteSpace(BtlNoDescription)) BtlNoDescription = "NONE";
-        if (string.IsNullOrWhiteSpace(BtlNoMaterial)) BtlNoMaterial = "NONE";
+        if (string.IsNullOrWhiteSpace(BtlNoDescription)) BtlNoDescription = BtlExporter.None;
+        if (string.IsNullOrWhiteSpace(BtlNoMaterial)) BtlNoMaterial = BtlExporter.None;
         // A text that cannot be part of a file name is dropped.
         if (!IsFileNamePart(DxfPrepend)) DxfPrepend = "";
         if (!IsFileNamePart(DxfAppend)) DxfAppend = "";
