@@ -22,10 +22,10 @@ public partial class HiddenPartsDialog : Window
   public HiddenPartsDialog(string fileName, IReadOnlyList<string> names)
   {
     InitializeComponent();
-    Text1.Text = Heading(fileName, names.Count);
+    HeadingText.Text = Heading(fileName, names.Count);
     // One name per line; an empty list leaves this block blank.
     ListText.Text = string.Join("\n", names);
-    Text2.Text = ChoicesText;
+    ChoicesHint.Text = ChoicesText;
 
     // Dark title bar once the window handle exists.
     SourceInitialized += (_, _) => DarkTitleBar.Apply(this);

@@ -41,8 +41,8 @@ namespace truNC
             InitializeComponent();
             // The two parts are joined with one space. A faceText of "Face 3 is on top." becomes
             // "Face 3 is on top. View Only turns the 3D view only: …".
-            Text1.Text = faceText + " " + ViewOnlyText;
-            Text2.Text = MoveBtlText;
+            QuestionText.Text = faceText + " " + ViewOnlyText;
+            MoveBtlHint.Text = MoveBtlText;
             // This runs on SourceInitialized, the first point at which the window has a native
             // handle, and it runs before the window is shown.
             SourceInitialized += (_, _) => DarkTitleBar.Apply(this);
@@ -50,7 +50,7 @@ namespace truNC
 
         private void ViewOnly_Click(object sender, RoutedEventArgs e)
         {
-            Choice = "ViewOnly";
+            Choice = UserSettings.OrientViewOnly;
             // Setting DialogResult closes the window and makes ShowDialog return true. The caller
             // tells the two buttons apart only by the text in Choice.
             DialogResult = true;
@@ -58,7 +58,7 @@ namespace truNC
 
         private void MoveBtl_Click(object sender, RoutedEventArgs e)
         {
-            Choice = "MovesBtl";
+            Choice = UserSettings.OrientMovesBtl;
             DialogResult = true;
         }
     }
