@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             // "Nearer", so any other value means false.
             if (tab.Vm.Model is { } model)
             {
-                model.ExportFaces.DefaultNearer = _settings.DxfDefaultFace == "Nearer";
+                model.ExportFaces.DefaultNearer = _settings.DxfDefaultFace == UserSettings.FaceNearer;
             }
         }
         // Repaints the highlights and the caption so the new colour and defaults show at once.
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
             }
 
             // Set before Load so the view model starts from the chosen default export face.
-            model.ExportFaces.DefaultNearer = _settings.DxfDefaultFace == "Nearer";
+            model.ExportFaces.DefaultNearer = _settings.DxfDefaultFace == UserSettings.FaceNearer;
             // Each file gets its own view model, seeded from the settings as they are at this
             // moment.
             var vm = new MainViewModel
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
             var openNote = OpenNotes.Message(model);
             if (openNote != null)
             {
-                MessageBox.Show(this, openNote, "truNC - Opened", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, openNote, OpenNotes.Title, MessageBoxButton.OK, MessageBoxImage.Information);
             }
 
             // Asked last, against _vm, which Show has just made the new tab's view model.
@@ -735,7 +735,7 @@ public partial class MainWindow : Window
         }
         // The row under the press, if any, and its node through the row's DataContext.
         var container = Ancestor<TreeViewItem>(e.OriginalSource as DependencyObject);
-        var node = (container as FrameworkElement)?.DataContext as TreeNodeViewModel;
+        var node = container?.DataContext as TreeNodeViewModel;
         if (node == null)
         {
             // A press on the tree's scroll bar keeps the selection; any other press that hits no
@@ -1229,7 +1229,7 @@ public partial class MainWindow : Window
         // The setting is text: "Ask" asks each time, "MovesBtl" turns the BTL positions too, and
         // any other value leaves them alone.
         var answer = _settings.BtlOrient;
-        if (answer == "Ask")
+        if (answer == UserSettings.OrientAsk)
         {
             // Face indexes start at 0, so index 0 is shown as "Face #1".
             var ask = new OrientDialog($"Face #{face + 1} of {part.Name} will rest on the ground grid.")
@@ -1251,7 +1251,7 @@ public partial class MainWindow : Window
         // Kept in the tab, so switching away and back brings it again.
         tab.Orientation = Orientation.ToGround(up, point);
         // Only the exact answer "MovesBtl" makes Options pass the rotation to the BTL export.
-        tab.OrientationMovesBtl = answer == "MovesBtl";
+        tab.OrientationMovesBtl = answer == UserSettings.OrientMovesBtl;
         _scene.Orientation = tab.Orientation;
         // Unchecking raises OrientFace_Unchecked, which ends the mode.
         OrientFaceButton.IsChecked = false; // done
@@ -1279,8 +1279,7 @@ public partial class MainWindow : Window
     {
         // A copy of the stored export options; the BTL rotation is the tab's orientation only when
         // one exists and was chosen to move the BTL, otherwise null.
-        var options = _settings.ExportOptions with { BtlOrientation = _current is { OrientationMovesBtl: true, Orientation: { } o } ? o : null };
-        return options;
+        return _settings.ExportOptions with { BtlOrientation = _current is { OrientationMovesBtl: true, Orientation: { } o } ? o : null };
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -1403,18 +1402,18 @@ public partial class MainWindow : Window
         }
         if (_orienting)
         {
-            OrientAt(hit.Item1, hit.Item2);
+            OrientAt(hit.Part, hit.Point);
         }
-        else if (_faces.Part == null || hit.Item1 != _faces.Part)
+        else if (_faces.Part == null || hit.Part != _faces.Part)
         {
             // Another part becomes the selection, mapped to the node the tree shows for it when
             // there is one; through SelectedItemChanged face selection moves to it.
-            Reselect(_vm.ShownFor(hit.Item1) ?? hit.Item1);
+            Reselect(_vm.ShownFor(hit.Part) ?? hit.Part);
         }
         else
         {
             // A click on the part being worked on picks the face at that point.
-            _faces.PickFaceAt(hit.Item2);
+            _faces.PickFaceAt(hit.Point);
             ShowFaceSelection();
         }
     }
@@ -1448,7 +1447,7 @@ public partial class MainWindow : Window
         var modes = new List<string>();
         if (faceSelection)
         {
-            modes.Add("Face selection active");
+            modes.Add(FaceSelection.ActiveStatusText);
         }
         if (_orienting)
         {
@@ -1460,7 +1459,7 @@ public partial class MainWindow : Window
         }
         if (showExportFaces)
         {
-            modes.Add("Show Export Faces active");
+            modes.Add(ExportFaceHighlights.ActiveStatusText);
         }
         if (_vm.IsolatedNode is { } isolatedNode)
         {
@@ -1483,7 +1482,7 @@ public partial class MainWindow : Window
     private void ResetView_Click(object sender, RoutedEventArgs e)
     {
         // "Selection" frames the selection; any other value frames everything shown.
-        if (_settings.ResetViewFits == "Selection")
+        if (_settings.ResetViewFits == UserSettings.ResetViewSelection)
         {
             _scene.ResetViewToSelection();
         }
@@ -1508,21 +1507,21 @@ public partial class MainWindow : Window
         ExportDxfButton.IsEnabled = BarExportDxf.IsEnabled = any;
         ExportDxfButton.ToolTip = BarExportDxf.ToolTip = any
             ? "Export each checked flat plate to its own DXF file (other checked parts are listed as skipped)"
-            : "Nothing checked to export";
+            : ExportSelection.NothingCheckedText;
         ExportBtlButton.IsEnabled = BarExportBtl.IsEnabled = any;
         ExportBtlButton.ToolTip = BarExportBtl.ToolTip = any
             ? "Export every checked straight rectangular member to one BTL file (other checked parts are listed as skipped)"
-            : "Nothing checked to export";
+            : ExportSelection.NothingCheckedText;
         ExportNc1Button.IsEnabled = BarExportNc1.IsEnabled = any;
         ExportNc1Button.ToolTip = BarExportNc1.ToolTip = any
             ? "Export each checked straight I-shaped member to its own DSTV .nc1 file (other checked parts are listed as skipped)"
-            : "Nothing checked to export";
+            : ExportSelection.NothingCheckedText;
         // The note shows only with a file open; with no file, disabled buttons say enough.
-        ExportStatus.Text = _vm.HasFile && !any ? "Nothing checked to export" : "";
+        ExportStatus.Text = _vm.HasFile && !any ? ExportSelection.NothingCheckedText : "";
         ExportDialogButton.IsEnabled = BarExportDialog.IsEnabled = any;
         ExportDialogButton.ToolTip = BarExportDialog.ToolTip = any
             ? "Choose the parts, a format for each (DXF, .nc1 or BTL), and the folders"
-            : "Nothing checked to export";
+            : ExportSelection.NothingCheckedText;
     }
 
     /// <summary>
@@ -1742,7 +1741,7 @@ public partial class MainWindow : Window
             // Each part's line says whether its profile is unsupported or it is not a straight
             // member, followed by the member's own reason.
             MessageBox.Show(this, "No .nc1 written: none of the checked parts is a supported straight member.\n\n"
-                                     + string.Join("\n", plan.Select(p => (p.Part.Name) + ": " + (p.Member.ProfileNotSupported ? "skipped — profile not supported yet" : "skipped — not a straight member") + ": " + (p.Member.Reason))),
+                                     + string.Join("\n", plan.Select(p => p.Part.Name + ": " + (p.Member.ProfileNotSupported ? Nc1Exporter.UnsupportedPrefix : Nc1Exporter.SkippedPrefix) + ": " + p.Member.Reason)),
                 "truNC - Export .nc1", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
