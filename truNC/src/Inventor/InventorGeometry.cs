@@ -283,8 +283,8 @@ internal static class InventorGeometry
     private static DisplayMesh MeshOf(dynamic body)
     {
         var points = new List<Vec3>();
-        foreach (dynamic facet in (System.Collections.IEnumerable)Items(body.Vertices))
-            points.Add(P(facet.Point));
+        foreach (dynamic vertex in (System.Collections.IEnumerable)Items(body.Vertices))
+            points.Add(P(vertex.Point));
         double size = points.Count == 0 ? 0
             : new Vec3(points.Max(p => p.X) - points.Min(p => p.X), points.Max(p => p.Y) - points.Min(p => p.Y),
                        points.Max(p => p.Z) - points.Min(p => p.Z)).Length;

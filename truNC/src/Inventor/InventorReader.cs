@@ -79,7 +79,7 @@ public sealed class InventorReader : IModelReader
     {
         try
         {
-            string? value = ((dynamic)doc).PropertySets["Design Tracking Properties"][name].Value?.ToString();
+            string? value = doc.PropertySets["Design Tracking Properties"][name].Value?.ToString();
             return string.IsNullOrWhiteSpace(value) ? null : value;
         }
         catch (Exception) { return null; }
@@ -88,11 +88,11 @@ public sealed class InventorReader : IModelReader
     /// <summary>One reading; holds the state shared across parts.</summary>
     sealed class Session
     {
+        readonly string path;
         /// <summary>
         /// Per-file cache: part file name (compared case-insensitively) maps to the part's number,
         /// material, description, unplaced body data and its count of non-solid bodies.
         /// </summary>
-        readonly string path;
         readonly Dictionary<string, (string? Name, string? Material, string? Description,
             IReadOnlyList<InventorGeometry.PartData> Bodies, int Skipped)> _parts =
             new(StringComparer.OrdinalIgnoreCase);
@@ -163,7 +163,7 @@ public sealed class InventorReader : IModelReader
                     try { doc.Close(); } catch { }
                     Marshal.FinalReleaseComObject(doc);
                 }
-                try { ((dynamic)app).Close(); } catch { }
+                try { app.Close(); } catch { }
                 Marshal.FinalReleaseComObject(app);
             }
         }
@@ -221,14 +221,14 @@ public sealed class InventorReader : IModelReader
             if (!_parts.TryGetValue(fileName, out var part))
             {
                 var bodies = new List<dynamic>();
-                int hidden = 0;
+                int nonSolid = 0;
                 dynamic surfaceBodies = partDoc.ComponentDefinition.SurfaceBodies;
                 for (int i = 1; i <= (int)surfaceBodies.Count; i++)
                 {
                     dynamic body = surfaceBodies.Item(i);
                     // Bodies that are not solid are counted as skipped.
                     if ((bool)body.IsSolid) bodies.Add(body);
-                    else hidden++;
+                    else nonSolid++;
                 }
 
                 string? partNumber = Property(partDoc, "Part Number");
@@ -254,7 +254,7 @@ public sealed class InventorReader : IModelReader
                         _notes.Add($"{name}: {what} is hidden in Inventor; it is included.");
                 }
                 part = (partNumber, (string?)Property(partDoc, "Material"),
-                    (string?)Property(partDoc, "Description"), mapped, hidden);
+                    (string?)Property(partDoc, "Description"), mapped, nonSolid);
                 _parts[fileName] = part;
             }
             // This is added on every placement. For example, a part with one non-solid body that

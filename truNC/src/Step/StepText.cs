@@ -96,17 +96,17 @@ public sealed class StepText
                 continue;
             }
 
-            var text2 = statement.ToString().Trim();
+            var entry = statement.ToString().Trim();
             statement.Clear();
-            if (text2 == "ENDSEC") break; // the DATA section's own terminator
+            if (entry == "ENDSEC") break; // the DATA section's own terminator
             // Example: the statement #12 = PRODUCT('P1','Bracket','',(#3)); is stored under key 12
             // with the text PRODUCT('P1','Bracket','',(#3)).
-            var eq = text2.IndexOf('=');
+            var eq = entry.IndexOf('=');
             // A statement that is not of the form #id = … is skipped, as is one whose id is not an
             // integer; when an id appears twice, the last statement wins.
-            if (text2.StartsWith('#') && eq > 1 &&
-                int.TryParse(text2.AsSpan(1, eq - 1).Trim(), out var id))
-                entities[id] = text2[(eq + 1)..].Trim();
+            if (entry.StartsWith('#') && eq > 1 &&
+                int.TryParse(entry.AsSpan(1, eq - 1).Trim(), out var id))
+                entities[id] = entry[(eq + 1)..].Trim();
         }
         return new StepText(entities);
     }
