@@ -14,7 +14,7 @@ using truNC.ViewModels;
 namespace truNC.Viewport;
 
 /// <summary>
-/// The faces Show Export Faces paints red this frame (IMPLEMENTATION-PLAN §6a): the PER-FACE view toggle's faces
+/// The faces Show Export Faces paints red this frame: the PER-FACE view toggle's faces
 /// (the user's chosen export faces), and the FACE PICKED in Select Export Faces — whatever the chosen set is. Off,
 /// none; default faces are computed only when asked for and then remembered.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class ExportFaceHighlights
     /// rather than reusing the other side's. The `int?` value also remembers a null result, so a
     /// part with no default face is not recomputed on each call.
     /// </summary>
-    private readonly Dictionary<(AssemblyNode Part, bool Inside), int?> _defaults = new();
+    private readonly Dictionary<(AssemblyNode Part, bool Nearer), int?> _defaults = new();
 
     /// <summary>Drop the remembered default faces (they are derived from the model), so they are derived again on the
     /// next request.</summary>
@@ -51,8 +51,7 @@ public sealed class ExportFaceHighlights
         if (showAll)
             foreach (var part in drawn)
             {
-                var face = Current(model, part);
-                if (face is { } chosen) result.Add((part, chosen));
+                if (Current(model, part) is { } chosen) result.Add((part, chosen));
             }
         // The reference check keeps each part to one entry. If show-all already added the picked
         // part, that entry keeps its chosen or default face, and the picked face is not appended.
@@ -61,7 +60,7 @@ public sealed class ExportFaceHighlights
         return result;
     }
 
-    /// <summary>The TopPanel caption: how many export faces are being marked (IMPLEMENTATION-PLAN §6a).</summary>
+    /// <summary>The TopPanel caption: how many export faces are being marked.</summary>
     public static string Caption(int highlighted) =>
         $"Show Export Faces on · {highlighted} export face{(highlighted == 1 ? "" : "s")} highlighted red";
 
@@ -70,11 +69,11 @@ public sealed class ExportFaceHighlights
         // Assemblies and parts without geometry never get a face, chosen or default.
         if (part.IsAssembly || part.Node.Geometry is not { } geometry) return null;
         if (model.ExportFaces.Chosen(part.FileName) is { } chosen) return chosen;
-        var inside = model.ExportFaces.DefaultNearer;
-        // The first lookup for a (node, inside) pair computes and stores the default. Later calls
+        var nearer = model.ExportFaces.DefaultNearer;
+        // The first lookup for a (node, nearer) pair computes and stores the default. Later calls
         // for the same pair read it back, even when the stored value is null.
-        if (!_defaults.TryGetValue((part.Node, inside), out var face))
-            _defaults[(part.Node, inside)] = face = ExportFaces.Default(geometry.Brep, inside);
+        if (!_defaults.TryGetValue((part.Node, nearer), out var face))
+            _defaults[(part.Node, nearer)] = face = ExportFaces.Default(geometry.Brep, nearer);
         return face;
     }
 }

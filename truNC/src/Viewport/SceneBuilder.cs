@@ -51,7 +51,7 @@ public sealed class SceneBuilder
     /// without triangles, so they are not retried.
     /// </summary>
     private readonly Dictionary<(AssemblyNode, int), MeshGeometry3D?> _highlightCache = new();
-    private IReadOnlyList<(TreeNodeViewModel Part, int Face)> _highlights = Array.Empty<(TreeNodeViewModel, int)>();   // export faces to mark red (§6a)
+    private IReadOnlyList<(TreeNodeViewModel Part, int Face)> _highlights = Array.Empty<(TreeNodeViewModel, int)>();   // export faces to mark red
     /// <summary>
     /// May hold parts that are not drawn. They pick up the selection colour if a later `Show` draws
     /// them.
@@ -64,14 +64,14 @@ public sealed class SceneBuilder
     private static readonly Material FaceMaterial = MakeFaceMaterial();
     private static readonly Color EdgeColor = Color.FromRgb(0xbf, 0xbf, 0xbf);
     private static readonly Color GridColor = Color.FromRgb(0x26, 0x26, 0x26);
-    private static readonly Material HighlightMaterial = MakeHighlightMaterial();   // export face marker (§6a)
+    private static readonly Material HighlightMaterial = MakeHighlightMaterial();   // export face marker
 
     public SceneBuilder(HelixViewport3D viewport, GridLinesVisual3D grid)
     {
         _viewport = viewport;
         _grid = grid;
         // Parts and the export-face markers each have a root in the model frame; both roots turn with the display
-        // orientation together (§6a).
+        // orientation together.
         _viewport.Children.Add(_partsRoot);
         // The marker root is added after the parts root, so it sits later among the viewport's
         // children.
@@ -84,7 +84,7 @@ public sealed class SceneBuilder
     /// </summary>
     private Transform3D _turn = Transform3D.Identity;
 
-    /// <summary>The display orientation (§11i): the parts build in the model's own Cartesian frame, and the active
+    /// <summary>The display orientation: the parts build in the model's own Cartesian frame, and the active
     /// orientation carries them into the Y-up viewport uniformly, so the parts and their export-face markers turn
     /// together. Re-applies itself to the parts already drawn.</summary>
     public Orientation? Orientation
@@ -104,7 +104,7 @@ public sealed class SceneBuilder
             // Setting the root transform moves the existing children at once. `Bounds` and the
             // grid still reflect the old orientation until the next `Show`.
             _partsRoot.Transform = _turn;
-            _highlightRoot.Transform = _turn;   // export-face markers share the model frame (§6a)
+            _highlightRoot.Transform = _turn;   // export-face markers share the model frame
         }
     }
     private Orientation? _orientation;
@@ -254,7 +254,7 @@ public sealed class SceneBuilder
         return hit;
     }
 
-    /// <summary>Mark faces red in the 3D view — Export Faces mode (IMPLEMENTATION-PLAN §6a). Empty clears the marks.
+    /// <summary>Mark faces red in the 3D view — Export Faces mode. Empty clears the marks.
     /// Each marker sits a fraction of a millimetre off its face so it draws over the part; the markers live in the
     /// model frame and turn with the display orientation.</summary>
     public void SetHighlights(IReadOnlyList<(TreeNodeViewModel Part, int Face)> highlights)
@@ -265,7 +265,7 @@ public sealed class SceneBuilder
         DrawHighlights();
     }
 
-    /// <summary>(Re)draws the export-face markers (§6a) for the currently shown parts. Each part's highlighted face(s)
+    /// <summary>(Re)draws the export-face markers for the currently shown parts. Each part's highlighted face(s)
     /// are offset a fraction of a millimetre along that face's outward normal so they draw over the part, and are kept
     /// in a separate visual so they never touch view fitting, the grid, or the part meshes.</summary>
     private void DrawHighlights()
@@ -364,14 +364,14 @@ public sealed class SceneBuilder
         {
             // Looks along -x, +y and downward, with z as up. `ZoomExtents` then sets the distance.
             camera.LookDirection = new Vector3D(-1, 1, -0.8);
-            camera.UpDirection = new Vector3D(0, 0, 1);   // z is the model's up, in every view (design-audit-plan §11i)
+            camera.UpDirection = new Vector3D(0, 0, 1);   // z is the model's up, in every view
         }
         // An animation time of zero applies the framing in a single step.
         _viewport.ZoomExtents(bounds, 0);   // immediate; the animation felt like the app was struggling
     }
 
     /// <summary>Current view camera (position, look direction, up direction) — for snapshotting before a session's NC
-    /// animation, so these may be set later on the camera (§21).</summary>
+    /// animation, so these may be set later on the camera.</summary>
     public (Point3D Position, Vector3D LookDirection, Vector3D UpDirection)? SaveCamera()
     {
         var camera = _viewport.Camera;
