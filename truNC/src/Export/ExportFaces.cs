@@ -124,7 +124,7 @@ public static class ExportFaces
         new[] { picked.Geometry!.Brep }
             .Concat(model.Roots
                 .SelectMany(Parts)
-                .Where(p => (object)p != picked && p.Name == picked.Name && p.Geometry != null)
+                .Where(p => p != picked && p.Name == picked.Name && p.Geometry != null)
                 .Select(p => p.Geometry!.Brep))
             .ToList();
 

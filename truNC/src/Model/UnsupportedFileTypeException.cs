@@ -2,8 +2,6 @@
  * Holds a single exception type, which ModelReaders.Read throws when no reader matches a file's
  * extension.
  */
-using System.Text.Json;
-
 namespace truNC.Model;
 
 /// <summary>

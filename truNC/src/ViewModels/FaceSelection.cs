@@ -137,7 +137,7 @@ public sealed class FaceSelection
         }
         if (ExportFaces.FaceAt(geometry.Brep, point) is not { } face)
         {
-            Notice = "Only a flat face can be an export face";
+            Notice = ExportFaces.NotFlatText;
             return;
         }
         PickFace(face);
