@@ -30,7 +30,7 @@ namespace CADability.DXF {
             Data = new List<KeyValuePair<XDataCode, object>>();
         }
 
-        #region IJsonSerializable Members
+        #region IJsonSerialize Members
         public void GetObjectData(IJsonWriteData data) {
             // codes and values are written as two parallel arrays
             int[] codes = new int[Data.Count];

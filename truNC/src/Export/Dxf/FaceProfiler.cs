@@ -42,7 +42,7 @@ public static class FaceProfiler
 
         // Runs on the 3D faces before any projecting or shifting, so a blind opening is refused
         // before a profile is built.
-        string? blind = OpeningsGoThrough(brep, faceIndex, n);
+        string? blind = OpeningProblem(brep, faceIndex, n);
         if (blind != null)
             return new FaceProfileResult(null, blind);
 
@@ -68,7 +68,7 @@ public static class FaceProfiler
     /// <summary>
     /// What is wrong with the openings of a face, if anything. A drawing does not say whether an opening goes all the way through.
     /// </summary>
-    public static string? OpeningsGoThrough(Brep brep, int faceIndex, Vec3 outward)
+    public static string? OpeningProblem(Brep brep, int faceIndex, Vec3 outward)
     {
         var face = brep.Faces[faceIndex];
         if (face.Holes.Count == 0)
